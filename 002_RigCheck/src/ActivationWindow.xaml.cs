@@ -30,7 +30,7 @@ public partial class ActivationWindow : Window
         {
             // We opened because the licence needs attention. Does it really? Confirm first, so a
             // brief connection problem never looks like a problem with the licence.
-            if (status.State is LicenceState.Expired or LicenceState.Checking or LicenceState.OfflineLimitReached)
+            if (status.State is LicenceState.NeedsConnection)
                 await Run(() => _client.RefreshAsync(), "Connecting to confirm the licence...");
         };
     }

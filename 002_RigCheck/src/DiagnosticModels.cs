@@ -46,5 +46,5 @@ public sealed record UpgradeRecommendation(
     string Recommendation,
     string Evidence,
     string ExpectedBenefit,
-    DiagnosticConfidence Confidence,
-    bool IsRecommended);
+    DiagnosticConfidence Confidence = DiagnosticConfidence.Medium,
+    bool IsRecommended = true);

@@ -55,6 +55,6 @@ public sealed record CrashRecord(
     /// </summary>
     public bool IsSystemLevel => Kind is CrashKind.UnexpectedShutdown
         or CrashKind.BugCheck
-        or CrashKind.DriverWatchdogCritical
+        or CrashKind.HardwareError
         or CrashKind.DisplayDriverReset;
 }

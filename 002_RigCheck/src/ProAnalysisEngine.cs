@@ -250,7 +250,7 @@ public static class ProAnalysisEngine
 
         // Application crashes: the same program repeatedly.
         foreach (var app in recent
-            .Where(c => c.Kind is CrashKind.ApplicationCrash or CrashKind.ApplicationHang && !string.IsNullOrWhiteSpace(c.Source))
+            .Where(c => c.Kind is CrashKind.AppCrash or CrashKind.AppHang && !string.IsNullOrWhiteSpace(c.Source))
             .GroupBy(c => c.Source, StringComparer.OrdinalIgnoreCase)
             .Where(g => g.Count() >= 3)
             .OrderByDescending(g => g.Count())

@@ -101,7 +101,7 @@ public static class ProCertificate
         // period actually checked.
         gfx.DrawString($"Windows crash and hardware-error records checked (last {(int)ProAnalysisEngine.CrashWindow.TotalDays} days): {crashes} serious.", body, black, left, y);
         y += 16;
-        gfx.DrawString($"Windows audit items needing attention: {r.Audit.Count(a => a.Level >= AuditLevel.Warning)}.", body, black, left, y);
+        gfx.DrawString($"Windows audit items needing attention: {r.Audit.Count(a => a.Level >= DiagnosticLevel.Attention)}.", body, black, left, y);
         y += 16;
         if (!string.IsNullOrWhiteSpace(r.Job.Notes))
         {

@@ -154,7 +154,7 @@ public static class ProHardwareInsights
                 $"{r.Name} reads {r.Volts:0.00} V, {Math.Abs(r.DeviationPercent):0.0}% {(r.DeviationPercent > 0 ? "above" : "below")} {r.Nominal:0.0} V. Power supplies should stay within 5%.",
                 "A rail out of tolerance can cause crashes and restarts under load. Motherboard sensors can read a few percent off, so confirm before replacing anything.",
                 "Check the reading in the BIOS or with a multimeter. If it is confirmed, test with another power supply.",
-                ProFindingKind.Voltage, r.Level, DiagnosticConfidence.Medium,
+                ProFindingKind.Power, r.Level, DiagnosticConfidence.Medium,
                 new[] { new ProEvidence("Voltage sensor", $"{r.Name} {r.Volts:0.00} V") }));
         }
 

@@ -23,7 +23,7 @@ namespace RigCheck
                 List<string> startup = ReadEnabledStartupItems();
                 // More than 8 enabled startup apps gives a warning; 9 to 15 reads "Review" and
                 // over 15 reads "Heavy", at the same warning level.
-                DiagnosticLevel startupLevel = startup.Count <= 8 ? DiagnosticLevel.Good : DiagnosticLevel.Warning;
+                DiagnosticLevel startupLevel = startup.Count <= 8 ? DiagnosticLevel.Healthy : DiagnosticLevel.Attention;
                 // At most 12 names are listed, with ", ..." added when there are more.
                 string startupList = startup.Count == 0 ? "" : " " + string.Join(", ", startup.Take(12)) + (startup.Count > 12 ? ", ..." : "") + ".";
                 items.Add(new AuditItem("Startup apps", startup.Count <= 8 ? "Good" : startup.Count <= 15 ? "Review" : "Heavy",
@@ -40,7 +40,7 @@ namespace RigCheck
                 // 5% free or less is critical and 15% or less is a warning; 4.2% free reads
                 // "Almost full".
                 items.Add(new AuditItem("Windows drive", pct <= 5 ? "Almost full" : pct <= 15 ? "Low space" : "Good",
-                    pct <= 5 ? DiagnosticLevel.Critical : pct <= 15 ? DiagnosticLevel.Warning : DiagnosticLevel.Good,
+                    pct <= 5 ? DiagnosticLevel.ActionRequired : pct <= 15 ? DiagnosticLevel.Attention : DiagnosticLevel.Healthy,
                     $"{pct:0.#}% free on {drive.Name}", pct <= 15 ? "Free space before large updates: empty the Recycle Bin and run Disk Clean-up." : "No action needed."));
             }
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { AppLogger.Error("System drive audit", ex); }
@@ -50,17 +50,17 @@ namespace RigCheck
                     string.Join(" • ", top.Select(x => $"{x.Name} {x.MB:N0} MB")),
                     "If the PC feels slow, close apps you recognise and are not using."));
             bool restart = IsRestartPending();
-            items.Add(new AuditItem("Windows Update", restart ? "Restart pending" : "No restart waiting", restart ? DiagnosticLevel.Warning : DiagnosticLevel.Good, restart ? "Windows is waiting for a restart to finish installing updates." : "Windows is not waiting for a restart.", restart ? "Save your work and restart Windows when convenient." : "No action needed."));
+            items.Add(new AuditItem("Windows Update", restart ? "Restart pending" : "No restart waiting", restart ? DiagnosticLevel.Attention : DiagnosticLevel.Healthy, restart ? "Windows is waiting for a restart to finish installing updates." : "Windows is not waiting for a restart.", restart ? "Save your work and restart Windows when convenient." : "No action needed."));
             // TickCount64 counts milliseconds since boot. A PC started with fast startup after a
             // shutdown may show a longer uptime than expected, which is why the advice says
             // Restart rather than Shut down.
             var uptime = TimeSpan.FromMilliseconds(Environment.TickCount64);
-            items.Add(new AuditItem("Time since restart", $"{uptime.TotalDays:0.#} days", uptime.TotalDays >= 14 ? DiagnosticLevel.Warning : DiagnosticLevel.Good,
+            items.Add(new AuditItem("Time since restart", $"{uptime.TotalDays:0.#} days", uptime.TotalDays >= 14 ? DiagnosticLevel.Attention : DiagnosticLevel.Healthy,
                 $"Windows has been running for {(int)uptime.TotalDays} day(s) {uptime.Hours} hour(s) since its last restart.",
                 uptime.TotalDays >= 14 ? "Restart (not Shut down) to clear memory leaks and finish pending updates." : "No action needed."));
             string? plan = GetActivePowerPlan();
             if (plan is not null)
-                items.Add(new AuditItem("Power plan", plan, plan.Contains("saver", StringComparison.OrdinalIgnoreCase) ? DiagnosticLevel.Warning : DiagnosticLevel.Good,
+                items.Add(new AuditItem("Power plan", plan, plan.Contains("saver", StringComparison.OrdinalIgnoreCase) ? DiagnosticLevel.Attention : DiagnosticLevel.Healthy,
                     "Active Windows power plan: " + plan + ".", plan.Contains("saver", StringComparison.OrdinalIgnoreCase) ? "Switch to Balanced unless you need maximum battery life." : "No action needed."));
             return (IReadOnlyList<AuditItem>)items;
         }, ct);
@@ -168,7 +168,7 @@ namespace RigCheck
             double? health = BatteryHealthPercent(design, full);
             if (health is not null)
                 results.Add(new("Battery health", $"{health:0}%",
-                    health >= 80 ? DiagnosticLevel.Good : health >= 60 ? DiagnosticLevel.Warning : DiagnosticLevel.Critical,
+                    health >= 80 ? DiagnosticLevel.Healthy : health >= 60 ? DiagnosticLevel.Attention : DiagnosticLevel.ActionRequired,
                     $"The battery now holds {health:0}% of its original capacity ({full:N0} of {design:N0} mWh).",
                     health < 80 ? "The battery has worn noticeably; consider a replacement if runtime is too short." : "Battery capacity is good."));
             else
