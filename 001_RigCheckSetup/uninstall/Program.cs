@@ -89,11 +89,13 @@ namespace RigCheckUninstall
             catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException)
             {
                 // Windows frees this running uninstaller's own file only after it exits, so a
-                // hidden PowerShell waits for this process and then removes the folder.
+                // hidden PowerShell waits for this process and then removes the folder. It starts
+                // outside the folder, which the shortcuts make the working folder.
                 string script = "Wait-Process -Id " + Process.GetCurrentProcess().Id + " -ErrorAction SilentlyContinue; " +
                                 "Remove-Item -LiteralPath '" + InstallDir.Replace("'", "''") + "' -Recurse -Force";
                 Process.Start(new ProcessStartInfo(Path.Combine(Environment.SystemDirectory, @"WindowsPowerShell\v1.0\powershell.exe"),
-                    "-NoProfile -NonInteractive -WindowStyle Hidden -Command \"" + script + "\"") { UseShellExecute = false, CreateNoWindow = true });
+                    "-NoProfile -NonInteractive -WindowStyle Hidden -Command \"" + script + "\"")
+                    { UseShellExecute = false, CreateNoWindow = true, WorkingDirectory = Environment.SystemDirectory });
             }
         }
 
