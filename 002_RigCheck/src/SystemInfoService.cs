@@ -3,11 +3,9 @@ namespace RigCheck;
 /// <summary>
 /// The hardware scan's rows, and the rules that read its drive sensors.
 /// </summary>
-public static class SystemInfoService
+public static partial class SystemInfoService
 {
     private static readonly string[] LimitWords = ["Warning", "Critical", "Limit"];
-
-    public static Task<IReadOnlyList<SpecItem>> ScanAsync(CancellationToken ct = default) => throw new NotImplementedException();
 
     /// <summary>
     /// The rows appended to the support report: values trimmed, blank values and exact repeats
