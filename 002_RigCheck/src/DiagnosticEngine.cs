@@ -424,9 +424,8 @@ public static partial class DiagnosticEngine
 
         var cpuHistory = GetHistoryAverage(liveCards, "cpu-usage");
         var gpuHistory = GetHistoryAverage(liveCards, "gpu-usage");
-        // The count is the shorter of the two histories. It falls to 0 when neither card exists,
-        // so a lone CPU card with a long history still counts only its own readings.
-        var historyCount = liveCards.Where(card => card.Key is "cpu-usage" or "gpu-usage").Select(card => card.History.Count).DefaultIfEmpty(0).Min();
+        // The count is the shorter of the two histories; a missing card counts as no readings.
+        var historyCount = new[] { "cpu-usage", "gpu-usage" }.Min(key => liveCards.FirstOrDefault(card => card.Key == key)?.History.Count ?? 0);
         // At least six readings in both histories are needed before the CPU or GPU is named as the
         // limit. The CPU rule uses a 90% busy level and the GPU rule 95%, each with the other part
         // under 80%.
