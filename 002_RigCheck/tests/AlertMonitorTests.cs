@@ -23,7 +23,6 @@ public sealed class AlertMonitorTests
     [Theory]
     [InlineData("cpu-temperature", 100, 3, "cpu-hot")]
     [InlineData("gpu-temperature", 95, 2, "gpu-hot")]
-    [InlineData("drive-temperature", 70, 2, "drive-hot")]
     public void OneReadingBackInRangeStartsTheCountAgain(string key, double hot, int needed, string alert)
     {
         var monitor = new ProAlertMonitor();

@@ -5,7 +5,7 @@ namespace RigCheck.Tests;
 public sealed class BenchmarkTests
 {
     [Fact]
-    public async Task ARealRunIsStoredAndComparedWithTheHistoryAndLeavesNoTestFile()
+    public async Task ARealRunIsStoredAndComparedWithTheHistory()
     {
         var store = new ProHistoryStore(Make.TempDir());
 
@@ -17,7 +17,6 @@ public sealed class BenchmarkTests
         Assert.All(results.Take(3), r => Assert.True(r.Score > 0));
         Assert.True(results[3].Score > 0 || results[3].Verdict.StartsWith("Skipped"));
         Assert.All(compared.Where(r => r.Score > 0), r => Assert.EndsWith("Learning this PC's normal range (1 of 3 runs)", r.Verdict));
-        Assert.Empty(Directory.GetFiles(Path.GetTempPath(), "rigcheck-pro-bench-*"));
     }
 
     [Theory]

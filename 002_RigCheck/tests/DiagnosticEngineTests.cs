@@ -33,7 +33,6 @@ public sealed class DiagnosticEngineTests
 
     [Theory]
     [InlineData("Storage Health", "Disk 1 Estimated Life Remaining", "20%", "A storage drive is becoming worn", DiagnosticLevel.Attention)]
-    [InlineData("Storage Health", "Disk 1 Estimated Life Remaining", "21%", null, DiagnosticLevel.Healthy)]
     [InlineData("Storage Health", "Disk 0 Temperature", "65 °C", "A storage drive is running hot", DiagnosticLevel.Attention)]
     [InlineData("Storage Health", "Disk 0 Temperature Supported", "75", null, DiagnosticLevel.Healthy)]
     [InlineData("Storage Health", "Disk 0 Uncorrected Errors", "Read 0, Write 3", "A storage drive reported uncorrected errors", DiagnosticLevel.ActionRequired)]

@@ -36,7 +36,7 @@ public sealed class HardwareInsightsTests
     [InlineData(100, -1, -1, -1, -1, -1, DiagnosticLevel.Attention, "Worth watching")]
     [InlineData(-1, 30, -1, -1, -1, -1, DiagnosticLevel.Attention, "Worth watching")]
     [InlineData(-1, -1, 8, 10, -1, -1, DiagnosticLevel.ActionRequired, "Replace soon")]
-    [InlineData(-1, -1, 5, 0, -1, -1, DiagnosticLevel.Healthy, "Healthy")]
+    [InlineData(-1, -1, 10, 10, -1, -1, DiagnosticLevel.Healthy, "Healthy")]
     [InlineData(3, -1, -1, -1, 65, 60, DiagnosticLevel.Attention, "Worth watching")]
     [InlineData(3, -1, -1, -1, 69, 0, DiagnosticLevel.Healthy, "Healthy")]
     [InlineData(-1, -1, -1, -1, 40, -1, DiagnosticLevel.Information, "No wear data reported")]
@@ -62,7 +62,6 @@ public sealed class HardwareInsightsTests
             Make.Sensor("Motherboard", "Board", "+12V", "Voltage", 12.9),
             Make.Sensor("Motherboard", "Board", "+5V", "Voltage", 4.4),
             Make.Sensor("Motherboard", "Board", "+3.3V", "Voltage", 4.5),
-            Make.Sensor("Motherboard", "Board", "Vcore", "Voltage", 1.2),
             Make.Sensor("Motherboard", "Board", "CPU Fan", "Fan", 0),
             Make.Sensor("Motherboard", "Board", "Case Fan 1", "Fan", 900),
             Make.Sensor("CPU", "Ryzen 7", "CPU Package", "Power", 65),

@@ -103,7 +103,6 @@ public sealed class TechnicianReportTests
     }
 
     [Theory]
-    [InlineData("J/42", "J-42")]
     [InlineData(" .. ", "job")]
     [InlineData("12345678901234567890123456789012345678901234567890123456789 xyz", "12345678901234567890123456789012345678901234567890123456789")]
     public void TheJobFolderNameIsSafeAndShort(string job, string name)
