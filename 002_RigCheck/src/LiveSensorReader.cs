@@ -4,7 +4,7 @@ using System.Runtime.InteropServices;
 namespace RigCheck;
 
 /// <summary>Reads one LiveSensorSnapshot per call from what Windows offers without extra drivers.</summary>
-public sealed class LiveSensorReader : IDisposable
+public sealed class LiveSensorReader
 {
     // Drive counters change slowly and each query wakes the drives, so they are read this often.
     private static readonly TimeSpan DriveInterval = TimeSpan.FromSeconds(30);
@@ -44,8 +44,6 @@ public sealed class LiveSensorReader : IDisposable
 
         return new LiveSensorSnapshot(metrics, temperatures, _drives);
     }
-
-    public void Dispose() { }
 
     /// <summary>
     /// A class this PC does not offer (or offers to administrators only) fails the same way every

@@ -88,7 +88,6 @@ public partial class MainWindow : Window
         // Without this the icon stays in the tray until the mouse passes over it.
         _tray.Visible = false;
         _tray.Dispose();
-        _reader.Dispose();
         base.OnClosed(e);
     }
 
