@@ -1,5 +1,6 @@
 using System.Management;
 using System.Runtime.InteropServices;
+using System.Text.RegularExpressions;
 
 namespace RigCheck;
 
@@ -10,7 +11,7 @@ public sealed class LiveSensorReader
     private static readonly TimeSpan DriveInterval = TimeSpan.FromSeconds(30);
 
     private (long Idle, long Total)? _cpuTimes = SystemTimes();
-    private bool _thermalOffered = true, _gpuOffered = true, _drivesOffered = true;
+    private bool _thermalOffered = true, _gpuOffered = true, _drivesOffered = true, _adaptersOffered = true, _energyOffered = true;
     private DateTimeOffset _drivesReadAt = DateTimeOffset.MinValue;
     private IReadOnlyList<SensorValue> _drives = [];
 
@@ -32,6 +33,13 @@ public sealed class LiveSensorReader
         temperatures.AddRange(zones.Select(z => new TemperatureReading("CPU", z.Name, z.Celsius)));
         if (zones.Count > 0) metrics.Add(new("cpu-temperature", zones.Max(z => z.Celsius)));
 
+        var gpus = Optional(ref _adaptersOffered, "Display driver performance data", () => GpuSensors(AdapterReadings())) ?? [];
+        var gpuTemperatures = gpus.Where(s => s.Type == "Temperature").ToList();
+        temperatures.AddRange(gpuTemperatures.Select(s => new TemperatureReading(s.Hardware, s.Name, s.Value)));
+        // The hottest adapter, as with drives.
+        if (gpuTemperatures.Count > 0) metrics.Add(new("gpu-temperature", gpuTemperatures.Max(s => s.Value)));
+        var power = Optional(ref _energyOffered, "Energy Meter counters", () => PackagePower(EnergyChannels())) ?? [];
+
         if (_drivesOffered && DateTimeOffset.UtcNow - _drivesReadAt >= DriveInterval)
         {
             _drives = Optional(ref _drivesOffered, "Drive reliability counters", DriveSensors) ?? [];
@@ -42,7 +50,7 @@ public sealed class LiveSensorReader
         // The hottest drive, so one overheating drive is not hidden by a cool one.
         if (driveTemperatures.Count > 0) metrics.Add(new("drive-temperature", driveTemperatures.Max(s => s.Value)));
 
-        return new LiveSensorSnapshot(metrics, temperatures, _drives);
+        return new LiveSensorSnapshot(metrics, temperatures, [.. _drives, .. gpus, .. power]);
     }
 
     /// <summary>
@@ -105,6 +113,82 @@ public sealed class LiveSensorReader
         return sensors;
     }
 
+    /// <summary>
+    /// Each adapter's temperature and fan under Category "GPU". An adapter that reports no
+    /// temperature (0) reports nothing, and a fan only while it spins: many cards stop theirs at
+    /// idle on purpose, which is no stopped fan.
+    /// </summary>
+    internal static IReadOnlyList<SensorValue> GpuSensors(IEnumerable<(string Name, uint DeciCelsius, uint FanRpm)> adapters)
+    {
+        List<SensorValue> sensors = [];
+        foreach (var (name, deciCelsius, fanRpm) in adapters.Where(a => a.DeciCelsius > 0))
+        {
+            sensors.Add(new SensorValue("GPU", name, "GPU Temperature", "Temperature", deciCelsius / 10.0));
+            if (fanRpm > 0) sensors.Add(new SensorValue("GPU", name, "GPU Fan", "Fan", fanRpm));
+        }
+        return sensors;
+    }
+
+    /// <summary>
+    /// The processor packages' draw in watts from the Energy Meter channels (Power in milliwatts).
+    /// Only the "_PKG" channels are kept: the core (PP0), integrated graphics (PP1) and memory
+    /// (DRAM) channels also carry "Package" in their names and are parts of that draw.
+    /// </summary>
+    internal static IReadOnlyList<SensorValue> PackagePower(IEnumerable<(string Name, double Milliwatts)> channels) =>
+        channels.Select(c => (Match: Regex.Match(c.Name, @"^RAPL_Package(\d+)_PKG$", RegexOptions.IgnoreCase), c.Milliwatts))
+            .Where(c => c.Match.Success)
+            .Select(c => new SensorValue("CPU", "CPU", "Package " + c.Match.Groups[1].Value, "Power", c.Milliwatts / 1000))
+            .ToList();
+
+    private static List<(string Name, double Milliwatts)> EnergyChannels() =>
+        SystemInfoService.Query(null, "SELECT Name, Power FROM Win32_PerfFormattedData_PowerMeterCounter_EnergyMeter",
+            item => (Name: SystemInfoService.Text(item, "Name"), Milliwatts: SystemInfoService.Number(item, "Power") ?? 0));
+
+    // KMTQUERYADAPTERINFOTYPE values (d3dkmthk.h).
+    private const int AdapterPerformanceData = 62, DriverDescription = 65;
+
+    /// <summary>
+    /// Every display adapter's name, temperature and main fan from its driver's performance data
+    /// (Windows 10 1803 and later). An adapter whose driver does not answer reports 0.
+    /// </summary>
+    private static unsafe List<(string Name, uint DeciCelsius, uint FanRpm)> AdapterReadings()
+    {
+        var enumeration = new EnumAdapters2();
+        if (D3DKMTEnumAdapters2(ref enumeration) is var status and not 0) throw new COMException("D3DKMTEnumAdapters2 failed", status);
+        var adapters = new AdapterInfo[enumeration.Count];
+        List<(string, uint, uint)> readings = [];
+        var description = stackalloc char[4096];
+        fixed (AdapterInfo* list = adapters)
+        {
+            enumeration.Adapters = list;
+            if (D3DKMTEnumAdapters2(ref enumeration) is var listed and not 0) throw new COMException("D3DKMTEnumAdapters2 failed", listed);
+            for (var i = 0; i < enumeration.Count; i++)
+            {
+                var handle = adapters[i].Handle;
+                try
+                {
+                    var performance = new AdapterPerfData();
+                    if (!QueryAdapter(handle, AdapterPerformanceData, &performance, sizeof(AdapterPerfData))) continue;
+                    // The name the display driver gives, as the scan's Graphics rows show it.
+                    var name = QueryAdapter(handle, DriverDescription, description, 4096 * sizeof(char)) ? new string(description) : string.Empty;
+                    readings.Add((name.Length > 0 ? name : $"Graphics adapter {i + 1}", performance.Temperature, performance.FanRpm));
+                }
+                finally
+                {
+                    var close = new CloseAdapter { Handle = handle };
+                    D3DKMTCloseAdapter(ref close);
+                }
+            }
+        }
+        return readings;
+    }
+
+    private static unsafe bool QueryAdapter(uint handle, int type, void* data, int size)
+    {
+        var query = new QueryAdapterInfo { Handle = handle, Type = type, Data = data, Size = (uint)size };
+        return D3DKMTQueryAdapterInfo(ref query) == 0;
+    }
+
     private static (long Idle, long Total)? SystemTimes() =>
         // Kernel time already includes the idle time.
         GetSystemTimes(out var idle, out var kernel, out var user) ? (idle, kernel + user) : null;
@@ -122,6 +206,55 @@ public sealed class LiveSensorReader
         public uint Length, MemoryLoad;
         public ulong TotalPhys, AvailPhys, TotalPageFile, AvailPageFile, TotalVirtual, AvailVirtual, AvailExtendedVirtual;
     }
+
+    [StructLayout(LayoutKind.Sequential)]
+    private unsafe struct EnumAdapters2
+    {
+        public uint Count;
+        public AdapterInfo* Adapters;
+    }
+
+    [StructLayout(LayoutKind.Sequential)]
+    private struct AdapterInfo
+    {
+        // The LUID is two 32-bit halves, so the structure is 20 bytes with no padding.
+        public uint Handle, LuidLow, LuidHigh, Sources, PrecisePresentRegionsPreferred;
+    }
+
+    [StructLayout(LayoutKind.Sequential)]
+    private unsafe struct QueryAdapterInfo
+    {
+        public uint Handle;
+        public int Type;
+        public void* Data;
+        public uint Size;
+    }
+
+    [StructLayout(LayoutKind.Sequential)]
+    private struct CloseAdapter
+    {
+        public uint Handle;
+    }
+
+    /// <summary>D3DKMT_ADAPTER_PERFDATA: 64 bytes, the 64-bit members aligned on 8.</summary>
+    [StructLayout(LayoutKind.Sequential)]
+    private struct AdapterPerfData
+    {
+        public uint PhysicalAdapterIndex;
+        public ulong MemoryFrequency, MaxMemoryFrequency, MaxMemoryFrequencyOverclocked, MemoryBandwidth, PcieBandwidth;
+        // Power is in tenths of a percent of the adapter's limit, not watts, so it is not handed on.
+        public uint FanRpm, Power, Temperature;
+        public byte PowerStateOverride;
+    }
+
+    [DllImport("gdi32.dll")]
+    private static extern int D3DKMTEnumAdapters2(ref EnumAdapters2 enumeration);
+
+    [DllImport("gdi32.dll")]
+    private static extern int D3DKMTQueryAdapterInfo(ref QueryAdapterInfo query);
+
+    [DllImport("gdi32.dll")]
+    private static extern int D3DKMTCloseAdapter(ref CloseAdapter close);
 
     [DllImport("kernel32.dll")]
     [return: MarshalAs(UnmanagedType.Bool)]

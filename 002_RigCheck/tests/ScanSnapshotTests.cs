@@ -62,4 +62,20 @@ public sealed class ScanSnapshotTests
         Assert.Equal("60 °C", temperature.DisplayValue);
         Assert.EndsWith("Highest this session: 71 °C.", temperature.Detail);
     }
+
+    [Fact]
+    public void TheReaderHandsOnHotAdaptersSpinningFansAndThePackageDrawAlone()
+    {
+        var sensors = LiveSensorReader.GpuSensors([("Idle card", 450, 0), ("Busy card", 780, 1650), ("Basic Render Driver", 0, 0)])
+            .Concat(LiveSensorReader.PackagePower([("RAPL_Package0_PKG", 45_500), ("RAPL_Package0_PP0", 30_000), ("RAPL_Package0_DRAM", 2_000)]))
+            .ToList();
+
+        Assert.Equal([("Idle card", 45.0), ("Busy card", 78.0)], sensors.Where(s => s.Type == "Temperature").Select(s => (s.Hardware, s.Value)));
+        // The idle card's stopped fan is not listed, so a hot CPU with one spinning fan raises nothing.
+        var report = ProHardwareInsights.AnalyzeFansAndPower(sensors, 90);
+        Assert.Equal("Busy card", Assert.Single(report.Fans).Hardware);
+        Assert.Empty(report.Findings);
+        var power = Assert.Single(report.Power);
+        Assert.Equal(("Package 0", 45.5), (power.Name, power.Value));
+    }
 }
