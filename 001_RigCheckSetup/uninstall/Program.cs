@@ -38,8 +38,7 @@ namespace RigCheckUninstall
                 string folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonPrograms), Publisher);
                 DeleteFile(Path.Combine(folder, "RigCheck Pro.lnk"));
                 DeleteFile(Path.Combine(folder, "Uninstall RigCheck Pro.lnk"));
-                // Other Zalbefen Studios apps may keep their shortcuts in the same folder.
-                if (Directory.Exists(folder) && !Directory.EnumerateFileSystemEntries(folder).Any()) Directory.Delete(folder);
+                DeleteFolderIfEmpty(folder);
                 DeleteFile(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonDesktopDirectory), "RigCheck Pro.lnk"));
                 Registry.LocalMachine.DeleteSubKeyTree(RegPath, false);
                 if (!silent) MessageBox.Show("RigCheck Pro has been removed from this PC.", ProductName, MessageBoxButtons.OK, MessageBoxIcon.Information);
@@ -81,6 +80,7 @@ namespace RigCheckUninstall
         private static void DeleteInstalledFiles()
         {
             if (!Directory.Exists(InstallDir)) return;
+            string parent = Path.GetDirectoryName(InstallDir);
             string self = Path.GetFullPath(Assembly.GetExecutingAssembly().Location);
             foreach (string file in Directory.GetFiles(InstallDir))
                 if (!string.Equals(Path.GetFullPath(file), self, StringComparison.OrdinalIgnoreCase))
@@ -89,14 +89,26 @@ namespace RigCheckUninstall
             catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException)
             {
                 // Windows frees this running uninstaller's own file only after it exits, so a
-                // hidden PowerShell waits for this process and then removes the folder. It starts
-                // outside the folder, which the shortcuts make the working folder.
+                // hidden PowerShell waits for this process and then removes the folder, and the
+                // maker's folder when it is left empty. It starts outside the folder, which the
+                // shortcuts make the working folder.
+                string quotedParent = "'" + parent.Replace("'", "''") + "'";
                 string script = "Wait-Process -Id " + Process.GetCurrentProcess().Id + " -ErrorAction SilentlyContinue; " +
-                                "Remove-Item -LiteralPath '" + InstallDir.Replace("'", "''") + "' -Recurse -Force";
+                                "Remove-Item -LiteralPath '" + InstallDir.Replace("'", "''") + "' -Recurse -Force; " +
+                                "if (-not (Get-ChildItem -LiteralPath " + quotedParent + " -Force)) { Remove-Item -LiteralPath " + quotedParent + " -Force }";
                 Process.Start(new ProcessStartInfo(Path.Combine(Environment.SystemDirectory, @"WindowsPowerShell\v1.0\powershell.exe"),
                     "-NoProfile -NonInteractive -WindowStyle Hidden -Command \"" + script + "\"")
                     { UseShellExecute = false, CreateNoWindow = true, WorkingDirectory = Environment.SystemDirectory });
+                return;
             }
+            DeleteFolderIfEmpty(parent);
+        }
+
+        // The maker's folders are shared: other Zalbefen Studios apps may be installed in, or keep
+        // their shortcuts in, the same one.
+        private static void DeleteFolderIfEmpty(string folder)
+        {
+            if (Directory.Exists(folder) && !Directory.EnumerateFileSystemEntries(folder).Any()) Directory.Delete(folder);
         }
 
         private static void DeleteFile(string path)

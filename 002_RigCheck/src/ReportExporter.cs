@@ -55,7 +55,10 @@ public static class ReportExporter
             foreach (var spec in group)
             {
                 var lines = ProCertificate.Wrap(spec.Value, 55).DefaultIfEmpty(string.Empty).ToList();
-                Need(12 * lines.Count + 4);
+                // The name column is about 156 points wide: some 30 characters at this size.
+                var names = ProCertificate.Wrap(spec.Name, 30).DefaultIfEmpty(string.Empty).ToList();
+                var height = 12 * Math.Max(lines.Count, names.Count);
+                Need(height + 4);
                 var colour = spec.Severity switch
                 {
                     SpecSeverity.Error => XColor.FromArgb(220, 38, 38),
@@ -63,13 +66,10 @@ public static class ReportExporter
                     _ => XColor.FromArgb(22, 163, 74),
                 };
                 gfx.DrawEllipse(new XSolidBrush(colour), Left + 2, y - 7, 7, 7);
-                gfx.DrawString(spec.Name, body, XBrushes.Black, Left + 14, y);
                 gfx.DrawString(spec.Severity.ToString(), body, grey, Left + width - 60, y);
-                foreach (var line in lines)
-                {
-                    gfx.DrawString(line, body, grey, Left + 170, y); y += 12;
-                }
-                y += 4;
+                for (var i = 0; i < names.Count; i++) gfx.DrawString(names[i], body, XBrushes.Black, Left + 14, y + 12 * i);
+                for (var i = 0; i < lines.Count; i++) gfx.DrawString(lines[i], body, grey, Left + 170, y + 12 * i);
+                y += height + 4;
             }
             y += 8;
         }

@@ -72,9 +72,11 @@ public sealed class TechnicianReportTests
         var without = TextShows(await Export("without.pdf", false, specs));
         var with = TextShows(await Export("with.pdf", true, specs));
         var many = await Export("many.pdf", false, Enumerable.Range(0, 120).Select(i => new SpecItem("Drivers", $"Driver {i}", "Version 1.0")));
+        var longName = TextShows(await Export("long.pdf", false, [new("CPU", "The CPU reached a very high temperature", "Yes")]));
 
-        // A row draws its name, its severity and one line per wrapped value.
+        // A row draws its severity and one line per wrapped name and value.
         Assert.Equal(3, with - without);
+        Assert.Equal(without + 1, longName);
         Assert.True(Pages(many) >= 3);
     }
 
