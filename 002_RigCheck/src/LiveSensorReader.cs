@@ -20,6 +20,14 @@ public sealed class LiveSensorReader
         List<LiveMetricReading> metrics = [];
         List<TemperatureReading> temperatures = [];
 
+        // Each temperature sensor is listed, and the hottest gives the metric, so one overheating
+        // part is not hidden by a cool one.
+        void AddTemperatures(string key, List<SensorValue> sensors)
+        {
+            temperatures.AddRange(sensors.Select(s => new TemperatureReading(s.Hardware, s.Name, s.Value)));
+            if (sensors.Count > 0) metrics.Add(new(key, sensors.Max(s => s.Value)));
+        }
+
         // CPU use is the busy share of the time since the previous read (the first read: since
         // the reader was made).
         var times = SystemTimes();
@@ -34,10 +42,7 @@ public sealed class LiveSensorReader
         if (zones.Count > 0) metrics.Add(new("cpu-temperature", zones.Max(z => z.Celsius)));
 
         var gpus = Optional(ref _adaptersOffered, "Display driver performance data", () => GpuSensors(AdapterReadings())) ?? [];
-        var gpuTemperatures = gpus.Where(s => s.Type == "Temperature").ToList();
-        temperatures.AddRange(gpuTemperatures.Select(s => new TemperatureReading(s.Hardware, s.Name, s.Value)));
-        // The hottest adapter, as with drives.
-        if (gpuTemperatures.Count > 0) metrics.Add(new("gpu-temperature", gpuTemperatures.Max(s => s.Value)));
+        AddTemperatures("gpu-temperature", gpus.Where(s => s.Type == "Temperature").ToList());
         var power = Optional(ref _energyOffered, "Energy Meter counters", () => PackagePower(EnergyChannels())) ?? [];
 
         if (_drivesOffered && DateTimeOffset.UtcNow - _drivesReadAt >= DriveInterval)
@@ -45,10 +50,7 @@ public sealed class LiveSensorReader
             _drives = Optional(ref _drivesOffered, "Drive reliability counters", DriveSensors) ?? [];
             _drivesReadAt = DateTimeOffset.UtcNow;
         }
-        var driveTemperatures = _drives.Where(s => s.Type == "Temperature" && !SystemInfoService.IsTemperatureLimit(s.Category, s.Name)).ToList();
-        temperatures.AddRange(driveTemperatures.Select(s => new TemperatureReading(s.Hardware, s.Name, s.Value)));
-        // The hottest drive, so one overheating drive is not hidden by a cool one.
-        if (driveTemperatures.Count > 0) metrics.Add(new("drive-temperature", driveTemperatures.Max(s => s.Value)));
+        AddTemperatures("drive-temperature", _drives.Where(s => s.Type == "Temperature" && !SystemInfoService.IsTemperatureLimit(s.Category, s.Name)).ToList());
 
         return new LiveSensorSnapshot(metrics, temperatures, [.. _drives, .. gpus, .. power]);
     }
