@@ -281,10 +281,13 @@ public partial class App : Application
 
     private void ReleaseInstanceLock()
     {
-        // The show-request wait is dropped first, then the instance lock, so a fresh launch
-        // becomes the first instance.
+        // The show-request wait is dropped first, then the instance lock. Both handles are closed
+        // too: a named mutex or event lives on while any handle is open, and a fresh launch that
+        // found them would take itself for a second copy and exit.
         _showWait?.Unregister(null);
         _showWait = null;
+        _showEvent?.Dispose();
+        _showEvent = null;
         if (_instanceMutex is not null && _ownsInstanceMutex)
         {
             // ReleaseMutex throws ApplicationException if this thread does not own it; that is
@@ -293,6 +296,8 @@ public partial class App : Application
             catch (ApplicationException) { }
             _ownsInstanceMutex = false;
         }
+        _instanceMutex?.Dispose();
+        _instanceMutex = null;
     }
 
     private void BringMainWindowForward()
