@@ -31,11 +31,12 @@ public static class ProCertificate
             try
             {
                 using var logo = XImage.FromFile(shop.LogoPath);
-                // Scales the logo to a fixed 56 pt height, keeping aspect ratio but capping width
-                // at 180 pt; Max(1, ...) guards a zero pixel height. A 400×100 logo gives 224,
-                // capped to 180.
+                // Scales the logo to a 56 pt height, keeping aspect ratio but capping width at
+                // 180 pt, and the height shrinks with a capped width; Max(1, ...) guards a zero
+                // pixel size. A 400×100 logo gives 224 by 56, capped to 180 by 45.
                 double maxH = 56, lw = Math.Min(180.0, logo.PixelWidth * maxH / Math.Max(1, logo.PixelHeight));
-                gfx.DrawImage(logo, left + width - lw, y, lw, maxH);
+                double lh = Math.Min(maxH, lw * logo.PixelHeight / Math.Max(1, logo.PixelWidth));
+                gfx.DrawImage(logo, left + width - lw, y, lw, lh);
             }
             catch (Exception ex) when (ex is IOException or InvalidOperationException or ArgumentException or NotSupportedException)
             {
