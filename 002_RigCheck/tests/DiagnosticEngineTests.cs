@@ -116,9 +116,11 @@ public sealed class DiagnosticEngineTests
     [InlineData(6, 6, 50, 97, "Graphics performance")]
     [InlineData(6, 5, 95, 50, "CPU and graphics")]
     [InlineData(6, 0, 95, 0, "CPU and graphics")]
+    [InlineData(0, 6, 0, 97, "CPU and graphics")]
     public void TheCpuOrGraphicsIsNamedOnlyWithSixReadingsOfBoth(int cpuSamples, int gpuSamples, double cpu, double gpu, string title)
     {
-        List<LiveMetricCard> live = [Make.Usage("cpu-usage", cpu, cpuSamples)];
+        List<LiveMetricCard> live = [];
+        if (cpuSamples > 0) live.Add(Make.Usage("cpu-usage", cpu, cpuSamples));
         if (gpuSamples > 0) live.Add(Make.Usage("gpu-usage", gpu, gpuSamples));
 
         var summary = DiagnosticEngine.Analyze([new SpecItem("Memory", "Installed RAM", "32 GB")], live);
