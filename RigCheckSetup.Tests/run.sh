@@ -4,9 +4,9 @@
 # empty, so the setup's paths resolve under the working folder, and MONO_REGISTRY_PATH holds HKLM.
 set -u
 here=$(cd "$(dirname "$0")" && pwd)
-bin=${SETUP_BIN:-$here/../src/bin/Debug/net48}
+bin=${SETUP_BIN:-$here/../RigCheckSetup/bin/Debug/net48}
 setup=$bin/RigCheckSetup.exe
-uninstaller=$here/../uninstall/bin/Debug/net48/RigCheckPro-Uninstall.exe
+uninstaller=$here/../RigCheckUninstall/bin/Debug/net48/RigCheckPro-Uninstall.exe
 passed=0 failed=0
 root=$(mktemp -d); trap 'rm -rf "$root"' EXIT
 check() { if eval "$2"; then passed=$((passed + 1)); echo "ok: $1"; else failed=$((failed + 1)); echo "FAIL: $1"; fi; }
