@@ -151,9 +151,8 @@ public static partial class DiagnosticEngine
         var cooling = issues.Where(issue => issue.Title.Contains("temperature", StringComparison.OrdinalIgnoreCase) || issue.Title.Contains("overheating", StringComparison.OrdinalIgnoreCase) || issue.Title.Contains("running hot", StringComparison.OrdinalIgnoreCase)).ToList();
         var storage = issues.Where(issue => issue.Title.Contains("storage", StringComparison.OrdinalIgnoreCase) || issue.Title.Contains("drive", StringComparison.OrdinalIgnoreCase)).ToList();
         var memory = issues.Where(issue => issue.Title.Contains("memory", StringComparison.OrdinalIgnoreCase)).ToList();
-        // "hardware" and "details" match the two provider titles. They also match "Windows reports
-        // an unhealthy storage device"? No: that title matches neither, but any new title
-        // containing these words joins this card.
+        // "hardware" and "details" match the two provider titles; any new title containing these
+        // words joins this card.
         var confidence = issues.Where(issue => issue.Title.Contains("hardware", StringComparison.OrdinalIgnoreCase) || issue.Title.Contains("details", StringComparison.OrdinalIgnoreCase)).ToList();
         var cards = new List<HealthCard>
         {
@@ -251,7 +250,7 @@ public static partial class DiagnosticEngine
         return TryReadNumber(value, out result);
     }
 
-    private static bool TryReadNumber(string value, out double result)
+    internal static bool TryReadNumber(string value, out double result)
     {
         result = 0;
         var match = NumberRegex().Match(value);
@@ -315,8 +314,8 @@ public static partial class DiagnosticEngine
             // supported, are skipped so a flag value is not read as degrees.
             if (spec.Name.EndsWith("Temperature", StringComparison.OrdinalIgnoreCase) && !spec.Name.Contains("Supported", StringComparison.OrdinalIgnoreCase) && TryReadNumber(spec.Value, out var temperature))
             {
-                if (temperature >= 70) issues.Add(new DiagnosticIssue("A storage drive is overheating", "Sustained high drive temperatures can shorten drive life and may cause performance or stability problems.", "Stop heavy disk activity, check airflow around the drive and make sure nearby fans and vents are clear.", DiagnosticLevel.ActionRequired, DiagnosticConfidence.High, spec.Name + ": " + spec.Value));
-                else if (temperature >= 60) issues.Add(new DiagnosticIssue("A storage drive is running hot", "The drive temperature is above the comfortable range for most desktop storage.", "Check case airflow and watch whether the temperature remains high during normal use.", DiagnosticLevel.Attention, DiagnosticConfidence.Medium, spec.Name + ": " + spec.Value));
+                if (temperature >= ProAnalysisEngine.DriveHot) issues.Add(new DiagnosticIssue("A storage drive is overheating", "Sustained high drive temperatures can shorten drive life and may cause performance or stability problems.", "Stop heavy disk activity, check airflow around the drive and make sure nearby fans and vents are clear.", DiagnosticLevel.ActionRequired, DiagnosticConfidence.High, spec.Name + ": " + spec.Value));
+                else if (temperature >= ProAnalysisEngine.DriveWarm) issues.Add(new DiagnosticIssue("A storage drive is running hot", "The drive temperature is above the comfortable range for most desktop storage.", "Check case airflow and watch whether the temperature remains high during normal use.", DiagnosticLevel.Attention, DiagnosticConfidence.Medium, spec.Name + ": " + spec.Value));
             }
 
             // Every number in the value is checked, so any non-zero count in the text raises the
@@ -368,8 +367,8 @@ public static partial class DiagnosticEngine
         {
             if (card.MaximumValue is null) continue;
             var component = card.Key == "cpu-temperature" ? "CPU" : "GPU";
-            var warning = card.Key == "cpu-temperature" ? 90 : 88;
-            var critical = card.Key == "cpu-temperature" ? 100 : 95;
+            var warning = card.Key == "cpu-temperature" ? ProAnalysisEngine.CpuHot : ProAnalysisEngine.GpuHot;
+            var critical = card.Key == "cpu-temperature" ? ProAnalysisEngine.CpuLimit : ProAnalysisEngine.GpuLimit;
             if (card.MaximumValue.Value >= critical) issues.Add(new DiagnosticIssue($"The {component} reached a very high temperature", "The component may reduce its speed or become unstable to protect itself.", "Stop the heavy workload and check fans, dust, cooler mounting and case airflow.", DiagnosticLevel.ActionRequired, DiagnosticConfidence.High, "Session maximum: " + card.MaximumValue.Value.ToString("0.#", CultureInfo.CurrentCulture) + " °C"));
             else if (card.MaximumValue.Value >= warning) issues.Add(new DiagnosticIssue($"The {component} is running hot", "The temperature is high enough to reduce available cooling headroom.", "Watch the temperature during a longer workload and check cooling if it remains this high.", DiagnosticLevel.Attention, DiagnosticConfidence.Medium, "Session maximum: " + card.MaximumValue.Value.ToString("0.#", CultureInfo.CurrentCulture) + " °C"));
         }
@@ -429,17 +428,17 @@ public static partial class DiagnosticEngine
         // At least six readings in both histories are needed before the CPU or GPU is named as the
         // limit. The CPU rule uses a 90% busy level and the GPU rule 95%, each with the other part
         // under 80%.
-        if (historyCount >= 6 && cpuHistory >= 90 && gpuHistory < 80)
+        if (historyCount >= ProAnalysisEngine.MinimumUsageSamples && cpuHistory >= ProAnalysisEngine.BusyUsage && gpuHistory < ProAnalysisEngine.SpareUsage)
         {
             recommendations.Add(new UpgradeRecommendation("Processor performance", "Your CPU stayed very busy while the graphics card had spare capacity. If this happens during a task that feels slow, a faster CPU may help.", $"The CPU averaged {cpuHistory:0.#}% use while the graphics card averaged {gpuHistory:0.#}% across {historyCount} readings.", "Run the same demanding task again before buying so you can confirm the CPU is the cause."));
         }
-        else if (historyCount >= 6 && gpuHistory >= 95 && cpuHistory < 80)
+        else if (historyCount >= ProAnalysisEngine.MinimumUsageSamples && gpuHistory >= ProAnalysisEngine.GpuSaturated && cpuHistory < ProAnalysisEngine.SpareUsage)
         {
             recommendations.Add(new UpgradeRecommendation("Graphics performance", "Your graphics card stayed very busy while the CPU had spare capacity. If games or 3D apps feel slow, a faster graphics card may help.", $"The graphics card averaged {gpuHistory:0.#}% use while the CPU averaged {cpuHistory:0.#}% across {historyCount} readings.", "Check your power supply, case space, and connector requirements before buying a graphics card."));
         }
         else
         {
-            recommendations.Add(new UpgradeRecommendation("CPU and graphics", "RigCheck has not seen enough of a demanding task to suggest replacing the CPU or graphics card.", historyCount < 6 ? "Run the game or app that feels slow for at least 30 seconds, then scan again." : $"The CPU averaged {cpuHistory:0.#}% and the graphics card {gpuHistory:0.#}%; neither was clearly holding the other back.", "This helps avoid an expensive upgrade based on a short or idle reading.", DiagnosticConfidence.High, false));
+            recommendations.Add(new UpgradeRecommendation("CPU and graphics", "RigCheck has not seen enough of a demanding task to suggest replacing the CPU or graphics card.", historyCount < ProAnalysisEngine.MinimumUsageSamples ? "Run the game or app that feels slow for at least 30 seconds, then scan again." : $"The CPU averaged {cpuHistory:0.#}% and the graphics card {gpuHistory:0.#}%; neither was clearly holding the other back.", "This helps avoid an expensive upgrade based on a short or idle reading.", DiagnosticConfidence.High, false));
         }
 
         return recommendations;

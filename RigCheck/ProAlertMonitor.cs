@@ -53,16 +53,16 @@ public sealed class ProAlertMonitor
         double driveTemp = Degrees(snapshot, "drive-temperature") ?? -1;
 
         // -- Temperature -------------------------------------------------
-        AndAsk(alerts, key: "cpu-hot", bad: cpuTemp >= 100,
+        Strike(alerts, key: "cpu-hot", bad: cpuTemp >= ProAnalysisEngine.CpuLimit,
             "CPU is at its temperature limit",
             $"The CPU has been at {cpuTemp:0} °C for a while and is slowing itself down. If this happens in everyday use, check the cooler and fans.",
             DiagnosticLevel.Attention, SensorQuiet, needed: 3);
 
-        AndAsk(alerts, key: "gpu-hot", bad: gpuTemp >= 95,
+        Strike(alerts, key: "gpu-hot", bad: gpuTemp >= ProAnalysisEngine.GpuLimit,
             "Graphics card is overheating", $"The graphics card is at {gpuTemp:0} °C. Check its fans and the case airflow.",
             DiagnosticLevel.ActionRequired, SensorQuiet, needed: 2);
 
-        AndAsk(alerts, key: "drive-hot", bad: driveTemp >= 70,
+        Strike(alerts, key: "drive-hot", bad: driveTemp >= ProAnalysisEngine.DriveHot,
             "A drive is running hot",
             $"A drive is at {driveTemp:0} °C and may slow down to protect itself. Improve airflow around it.",
             DiagnosticLevel.Attention, SensorQuiet, needed: 2);
@@ -71,10 +71,10 @@ public sealed class ProAlertMonitor
         // The same rule the fan analysis uses, with the readings already on this snapshot, so the
         // watcher and the analysis cannot disagree about whether this is an issue.
         var fans = ProHardwareInsights.AnalyzeFansAndPower(snapshot.AllSensors, cpuTemp);
-        var anyFan = fans.Findings.FirstOrDefault(f => f.Kind == ProFindingKind.Thermal);
+        var stoppedFan = fans.Findings.FirstOrDefault(f => f.Kind == ProFindingKind.Thermal);
         // A liquid cooler can report no fan speed, so the message says this can be normal.
-        AndAsk(alerts, key: "fan-stopped", bad: anyFan is not null && cpuTemp >= 80,
-            anyFan?.Title ?? string.Empty, (anyFan?.Summary ?? string.Empty) + " With a liquid cooler this can be normal.",
+        Strike(alerts, key: "fan-stopped", bad: stoppedFan is not null && cpuTemp >= 80,
+            stoppedFan?.Title ?? string.Empty, (stoppedFan?.Summary ?? string.Empty) + " With a liquid cooler this can be normal.",
             DiagnosticLevel.Attention, SensorQuiet, needed: 3);
 
         // -- Drives ------------------------------------------------------
@@ -84,7 +84,7 @@ public sealed class ProAlertMonitor
             // Each drive gets its own key, so drives keep separate strikes and quiet times. With
             // needed 1, the first check that reports the drive raises it, then at most once per 24
             // hours.
-            AndAsk(alerts, key: "drive-health:" + drive.Drive, bad: true, drive.Drive + " may fail soon",
+            Strike(alerts, key: "drive-health:" + drive.Drive, bad: true, drive.Drive + " may fail soon",
                 drive.Readings.FirstOrDefault() ?? "Back up your files now.",
                 DiagnosticLevel.ActionRequired, SlowQuiet, needed: 1);
         }
@@ -93,7 +93,7 @@ public sealed class ProAlertMonitor
         if (systemDriveFreePercent is { } free)
         {
             // Exactly 5% free still counts as low.
-            AndAsk(alerts, key: "low-space", bad: free <= 5,
+            Strike(alerts, key: "low-space", bad: free <= 5,
                 "Windows drive is almost full",
                 $"Only {free:0.#}% of the Windows drive is free. Windows updates and apps can fail. Free up space.",
                 DiagnosticLevel.Attention, SlowQuiet, needed: 1);
@@ -101,7 +101,7 @@ public sealed class ProAlertMonitor
 
         return alerts;
 
-        void AndAsk(List<ProAlert> alerts, string key, bool bad, string title, string message,
+        void Strike(List<ProAlert> alerts, string key, bool bad, string title, string message,
             DiagnosticLevel level, TimeSpan quiet, int needed = 2)
         {
             // A single reading back in range clears the count, so the strikes needed must come

@@ -108,7 +108,7 @@ public static class ProAnalysisEngine
                 "At its limit the CPU slows itself down to protect itself, and some systems become unstable.",
                 "Check the CPU cooler is seated and its fan spins, clean dust from heatsinks and filters, then run the Smart Stress Test.",
                 ProFindingKind.Thermal, DiagnosticLevel.ActionRequired, DiagnosticConfidence.High, "Live sensors", $"CPU peak {cpu:0.#} °C"));
-        else if (cpu >= 90)
+        else if (cpu >= CpuHot)
             findings.Add(Finding("CPU running hot", $"The CPU reached {cpu:0.#} °C.",
                 "Some CPUs are designed to run this hot under full load, but it leaves little cooling headroom and can cause slowdowns.",
                 "Clean dust from the cooler and case, check fans spin, and compare after the Smart Stress Test.",
@@ -120,14 +120,14 @@ public static class ProAnalysisEngine
                 "This is at or above the limit of most graphics cards; they slow down and may crash games.",
                 "Check the graphics card fans spin, clean dust and improve case airflow, then run the GPU / VRAM Test.",
                 ProFindingKind.Thermal, DiagnosticLevel.ActionRequired, DiagnosticConfidence.High, "Live sensors", $"GPU peak {gpu:0.#} °C"));
-        else if (gpu >= 88)
+        else if (gpu >= GpuHot)
             findings.Add(Finding("Graphics card running hot", $"The graphics card reached {gpu:0.#} °C.",
                 "High temperatures reduce clock speeds and increase fan noise.",
                 "Check fans and airflow, then run the GPU / VRAM Test.",
                 ProFindingKind.Thermal, DiagnosticLevel.Attention, DiagnosticConfidence.High, "Live sensors", $"GPU peak {gpu:0.#} °C"));
 
         var drive = Card(live, "drive-temperature")?.MaximumValue;
-        if (drive >= 70)
+        if (drive >= DriveHot)
             findings.Add(Finding("Drive overheating", $"A drive reached {drive:0.#} °C.",
                 "Drives slow down to protect themselves when this hot, and heat shortens their life.",
                 "Improve airflow over the drive or fit a heatsink to an M.2 SSD.",
@@ -471,7 +471,7 @@ public static class ProAnalysisEngine
         double? best = null;
         foreach (var item in specs.Where(s => s.Category.Equals("Graphics", StringComparison.OrdinalIgnoreCase) && s.Name.EndsWith("Adapter RAM", StringComparison.OrdinalIgnoreCase)))
         {
-            if (!DiagnosticEngine.TryReadPercentage(item.Value, out var amount))
+            if (!DiagnosticEngine.TryReadNumber(item.Value, out var amount))
                 continue;
             // The unit is taken from the text: TB is multiplied by 1024 and MB is divided by 1024.
             // For example, "4096 MB" becomes 4 GB. Any other text is read as GB.

@@ -17,8 +17,8 @@ public sealed class ProBenchmarkService
         // Warm-up pass so JIT and CPU clock ramp-up stay out of the timed single-core run.
         HashMegabytes(data, 64, ct);
         var sw = System.Diagnostics.Stopwatch.StartNew();
-        var size = HashMegabytes(data, 2048, ct);
-        results.Add(new(CpuSingle, size / sw.Elapsed.TotalSeconds, "MB/s SHA-256", null, null, "", now));
+        var megabytes = HashMegabytes(data, 2048, ct);
+        results.Add(new(CpuSingle, megabytes / sw.Elapsed.TotalSeconds, "MB/s SHA-256", null, null, "", now));
         var threads = Environment.ProcessorCount;
         sw.Restart();
         long total = 0;
@@ -76,8 +76,8 @@ public sealed class ProBenchmarkService
     private unsafe static List<BenchmarkResult> RunDriveTest(DateTimeOffset now, CancellationToken ct)
     {
         // Prefer %SystemRoot%\Temp, fall back to the user's temp folder.
-        var windows = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Windows), "Temp");
-        var dir = Directory.Exists(windows) && ProStressTestService.IsWritable(windows) ? windows : Path.GetTempPath();
+        var windowsTemp = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Windows), "Temp");
+        var dir = Directory.Exists(windowsTemp) && ProStressTestService.IsWritable(windowsTemp) ? windowsTemp : Path.GetTempPath();
         // Requires four times the 1 GB test file in free space before writing anything.
         if (new DriveInfo(Path.GetPathRoot(dir)!).AvailableFreeSpace < IoTotal * 4)
             return [new BenchmarkResult(DriveWrite, 0, "MB/s", null, null, "Skipped: less than 4 GB free on the Windows drive", now)];
@@ -106,13 +106,13 @@ public sealed class ProBenchmarkService
                 var sw = System.Diagnostics.Stopwatch.StartNew();
                 // Offsets step in whole 4 MB blocks, so the 1 GB total stays a multiple of the
                 // block size, as unbuffered IO needs.
-                for (long o = 0; o < IoTotal; o += IoBlock) { ct.ThrowIfCancellationRequested(); RandomAccess.Write(handle, block, o); }
-                writeMb = (double)IoTotal / sw.Elapsed.TotalSeconds / (1024 * 1024);
+                for (long offset = 0; offset < IoTotal; offset += IoBlock) { ct.ThrowIfCancellationRequested(); RandomAccess.Write(handle, block, offset); }
+                writeMb = IoTotal / sw.Elapsed.TotalSeconds / (1024 * 1024);
                 sw.Restart();
                 // Reading back into the same aligned block overwrites the write data, which is no
                 // longer needed.
-                for (long o = 0; o < IoTotal; o += IoBlock) { ct.ThrowIfCancellationRequested(); RandomAccess.Read(handle, block, o); }
-                readMb = (double)IoTotal / sw.Elapsed.TotalSeconds / (1024 * 1024);
+                for (long offset = 0; offset < IoTotal; offset += IoBlock) { ct.ThrowIfCancellationRequested(); RandomAccess.Read(handle, block, offset); }
+                readMb = IoTotal / sw.Elapsed.TotalSeconds / (1024 * 1024);
             }
         }
         finally

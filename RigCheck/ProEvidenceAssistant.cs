@@ -11,11 +11,11 @@ public sealed class ProEvidenceAssistant
     /// </summary>
     private static readonly (string[] words, string topic, ProFindingKind[] kinds, string testName)[] Topics =
     [
-        (["hot", "heat", "temp", "fan", "loud", "noise", "cool"], "temperatures", [ProFindingKind.Thermal, ProFindingKind.Noise], "Smart Stress Test"),
-        (["crash", "blue", "bsod", "restart", "reboot", "freez", "shut"], "crashes", [ProFindingKind.Crash, ProFindingKind.Stability, ProFindingKind.Power, ProFindingKind.Driver], "Crash Detective"),
+        (["hot", "heat", "temp", "fan", "loud", "noise", "cool"], "temperatures", [ProFindingKind.Thermal, ProFindingKind.Noise], ProAnalysisEngine.StressTest),
+        (["crash", "blue", "bsod", "restart", "reboot", "freez", "shut"], "crashes", [ProFindingKind.Crash, ProFindingKind.Stability, ProFindingKind.Power, ProFindingKind.Driver], ProAnalysisEngine.CrashDetectiveTest),
         (["disk", "drive", "ssd", "space", "storage", "full"], "storage", [ProFindingKind.Storage], "Storage Life"),
         (["upgrade", "buy", "worth", "new "], "upgrades", [ProFindingKind.Upgrade, ProFindingKind.Performance], "Upgrade Intelligence"),
-        (["battery", "charge"], "battery", [ProFindingKind.Battery], "Laptop Health"),
+        (["battery", "charge"], "battery", [ProFindingKind.Battery], ProAnalysisEngine.LaptopTest),
         (["slow", "lag", "stutter", "fps", "perform", "speed"], "performance", [ProFindingKind.Performance, ProFindingKind.Storage, ProFindingKind.Configuration, ProFindingKind.Thermal], "Benchmark Suite")
     ];
 

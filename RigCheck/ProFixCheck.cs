@@ -1,5 +1,4 @@
 using System.Text.Json;
-using System.Text.Json.Serialization;
 
 namespace RigCheck;
 
@@ -48,7 +47,7 @@ public static class ProFixCheck
         // are silently left out.
         foreach (var key in before.Keys.Where(k => k.StartsWith(TestPrefix, StringComparison.Ordinal) || k.StartsWith(BenchmarkPrefix, StringComparison.Ordinal)))
         {
-            if (!after.TryGetValue(key, out var b) || !before.TryGetValue(key, out var a)) continue;
+            if (!after.TryGetValue(key, out var afterValue) || !before.TryGetValue(key, out var beforeValue)) continue;
             // Strip the prefix so it's readable, but keep enough to tell measurements apart.
             var label = key.StartsWith(TestPrefix, StringComparison.Ordinal) ? key[TestPrefix.Length..] : key[BenchmarkPrefix.Length..];
 
@@ -58,26 +57,26 @@ public static class ProFixCheck
             {
                 // Relative change: 200 → 220 gives +0.10, i.e. +10%, beyond the 5% noise band and
                 // so "faster".
-                double delta = a > 0 ? (b - a) / a : 0; // higher score is faster
+                double delta = beforeValue > 0 ? (afterValue - beforeValue) / beforeValue : 0; // higher score is faster
                 direction = Math.Abs(delta) < BenchmarkNoise ? 0 : (delta > 0 ? 1 : -1);
-                text = $"{label}: {Fmt(a)} → {Fmt(b)} ({delta * 100:+0;-0;0}%{(direction == 0 ? ", no real change" : direction > 0 ? ", faster" : ", slower")})";
+                text = $"{label}: {Fmt(beforeValue)} → {Fmt(afterValue)} ({delta * 100:+0;-0;0}%{(direction == 0 ? ", no real change" : direction > 0 ? ", faster" : ", slower")})";
             }
             else if (IsTemperature(key))
             {
-                double delta = b - a; // lower is cooler
+                double delta = afterValue - beforeValue; // lower is cooler
                 // Sign is flipped, since a drop in temperature is the improvement: 80 → 74 gives
                 // -6, which reads "6 °C cooler".
                 direction = Math.Abs(delta) < TemperatureNoise ? 0 : (delta < 0 ? 1 : -1);
-                text = $"{label}: {a:0} → {b:0} °C ({(direction == 0 ? "no real change" : direction > 0 ? $"{-delta:0} °C cooler" : $"{delta:0} °C hotter")})";
+                text = $"{label}: {beforeValue:0} → {afterValue:0} °C ({(direction == 0 ? "no real change" : direction > 0 ? $"{-delta:0} °C cooler" : $"{delta:0} °C hotter")})";
             }
             else
             {
                 // Error counts have no noise band; any difference of one counts.
-                direction = b < a ? 1 : (b > a ? -1 : 0); // fewer errors is better
-                text = $"{label}: {a:N0} → {b:N0}{(direction > 0 ? " (fewer errors)" : direction < 0 ? " (more errors)" : string.Empty)}";
+                direction = afterValue < beforeValue ? 1 : (afterValue > beforeValue ? -1 : 0); // fewer errors is better
+                text = $"{label}: {beforeValue:N0} → {afterValue:N0}{(direction > 0 ? " (fewer errors)" : direction < 0 ? " (more errors)" : string.Empty)}";
             }
 
-            lines.Add(new ProofLine(label, a, b, text, direction));
+            lines.Add(new ProofLine(label, beforeValue, afterValue, text, direction));
         }
         // Lines that changed come first, then the unchanged ones, each group sorted by name.
         return lines.OrderBy(l => l.Direction == 0 ? 1 : 0).ThenBy(l => l.Measure, StringComparer.OrdinalIgnoreCase).ToList();

@@ -65,7 +65,7 @@ public sealed class ProGamingSessionService
 
         // The summary is built before this check, so a short recording still returns whatever
         // averages it has.
-        if (_samples.Count < 6)
+        if (_samples.Count < ProAnalysisEngine.MinimumUsageSamples)
         {
             return new ProTestResult("Gaming session analyzer", ProTestStatus.Warning, duration,
                 $"Only {_samples.Count} reading(s) were captured. Record for at least a minute of play for useful results.", summary, findings);
@@ -75,7 +75,7 @@ public sealed class ProGamingSessionService
         // reading from looking like low use.
         var cpuAverage = summary.GetValueOrDefault("CPU use % average", -1);
         var gpuAverage = summary.GetValueOrDefault("GPU use % average", -1);
-        if (cpuAverage >= 90 && gpuAverage >= 0 && gpuAverage < 80)
+        if (cpuAverage >= ProAnalysisEngine.BusyUsage && gpuAverage >= 0 && gpuAverage < ProAnalysisEngine.SpareUsage)
         {
             findings.Add(new ProFinding("CPU limited this session",
                 $"The CPU averaged {cpuAverage:0.#}% while the graphics card averaged {gpuAverage:0.#}%.",
@@ -83,7 +83,7 @@ public sealed class ProGamingSessionService
                 "Close background apps and lower CPU-heavy settings (view distance, crowd density) before considering an upgrade.",
                 ProFindingKind.Performance, DiagnosticLevel.Attention, DiagnosticConfidence.Medium, [new ProEvidence("Gaming session", $"CPU {cpuAverage:0.#}% vs GPU {gpuAverage:0.#}%", 1)]));
         }
-        if (gpuAverage >= 95 && cpuAverage >= 0 && cpuAverage < 80)
+        if (gpuAverage >= ProAnalysisEngine.GpuSaturated && cpuAverage >= 0 && cpuAverage < ProAnalysisEngine.SpareUsage)
         {
             findings.Add(new ProFinding("Graphics card limited this session",
                 $"The graphics card averaged {gpuAverage:0.#}%.",
@@ -92,7 +92,7 @@ public sealed class ProGamingSessionService
                 ProFindingKind.Performance, DiagnosticLevel.Information, DiagnosticConfidence.Medium, [new ProEvidence("Gaming session", $"GPU {gpuAverage:0.#}%", 1)]));
         }
         // A missing temperature reads as -1, so it never trips this check.
-        if (summary.GetValueOrDefault("CPU temperature °C peak", -1) >= 90 || summary.GetValueOrDefault("GPU temperature °C peak", -1) >= 88)
+        if (summary.GetValueOrDefault("CPU temperature °C peak", -1) >= ProAnalysisEngine.CpuHot || summary.GetValueOrDefault("GPU temperature °C peak", -1) >= ProAnalysisEngine.GpuHot)
         {
             findings.Add(new ProFinding("Ran hot while playing", "A component reached a high temperature during the session.",
                 "Heat makes components slow down, which shows as falling frame rates.", "Check fans and dust and improve case airflow.",

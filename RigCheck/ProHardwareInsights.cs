@@ -29,23 +29,23 @@ public static class ProHardwareInsights
         // order. Keys are the HardwareId-or-Hardware group keys, which are distinct, so
         // ToDictionary cannot throw.
         var ordinals = groups.GroupBy(d => d.First().Hardware, StringComparer.OrdinalIgnoreCase).Where(g => g.Count() > 1)
-            .SelectMany(g => g.Select((d, i) => (d.Key, i + 1)))
-            .ToDictionary(x => x.Item1, x => x.Item2);
-        foreach (var g in groups)
+            .SelectMany(g => g.Select((d, i) => (d.Key, Ordinal: i + 1)))
+            .ToDictionary(x => x.Key, x => x.Ordinal);
+        foreach (var drive in groups)
         {
             // A drive whose model name is unique gets no suffix; only names seen on more than one
             // group are numbered.
-            var represented = ordinals.TryGetValue(g.Key, out var n)
-                ? $"{g.First().Hardware} (#{n})" : g.First().Hardware;
+            var displayName = ordinals.TryGetValue(drive.Key, out var ordinal)
+                ? $"{drive.First().Hardware} (#{ordinal})" : drive.First().Hardware;
             // Drops rate, activity, throughput and speed readings, which change every sample and
             // say nothing about wear. A drive left with no readings after this is skipped
             // entirely.
-            var values = g.Where(s => !DriveNoise.Any(n => s.Name.Contains(n, StringComparison.OrdinalIgnoreCase))).ToList();
+            var values = drive.Where(s => !DriveNoise.Any(n => s.Name.Contains(n, StringComparison.OrdinalIgnoreCase))).ToList();
             DiagnosticLevel level = DiagnosticLevel.Healthy;
             var notes = new List<string>();
             // The level only ever rises, so a later milder note cannot downgrade an earlier
             // ActionRequired; every note is still kept in order.
-            void Flag(DiagnosticLevel l, string note) { if (l > level) level = l; notes.Add(note); }
+            void Flag(DiagnosticLevel noteLevel, string note) { if (noteLevel > level) level = noteLevel; notes.Add(note); }
 
             if (values.Count == 0) continue;
             double? Find(string name) => values.FirstOrDefault(v => v.Name.Equals(name, StringComparison.OrdinalIgnoreCase))?.Value;
@@ -56,14 +56,14 @@ public static class ProHardwareInsights
             var threshold = Find("Available Spare Threshold");
             // Excludes the maker's limit sensors so a fixed threshold is not mistaken for the live
             // temperature, then takes the reading with the best priority.
-            var temp = values.Where(v => v.Type == "Temperature" && !SystemInfoService.IsTemperatureLimit("Drive", v.Name))
+            var temperature = values.Where(v => v.Type == "Temperature" && !SystemInfoService.IsTemperatureLimit("Drive", v.Name))
                              .OrderBy(v => SystemInfoService.DriveTemperaturePriority(v.Name))
                              .Select(v => (double?)v.Value).FirstOrDefault();
             var warning = values.FirstOrDefault(v => v.Type == "Temperature" && v.Name.Contains("Warning", StringComparison.OrdinalIgnoreCase))?.Value;
             // Uses the drive's own warning temperature only when it is plausible; anything at or
             // below 40 °C or at or above 120 °C, or none at all, falls back to 70 °C. For example
             // a warning of 84 gives a limit of 84, and a warning of 0 gives 70.
-            double limit = warning is > 40 and < 120 ? warning.Value : 70;
+            double limit = warning is > 40 and < 120 ? warning.Value : ProAnalysisEngine.DriveHot;
 
             // Percentage Used can exceed 100, so the 100% case is tested first; 80 to 99 gives the
             // milder note.
@@ -85,7 +85,7 @@ public static class ProHardwareInsights
             if (spare is { } sp && threshold is { } th && th > 0 && sp < th)
                 Flag(DiagnosticLevel.ActionRequired, $"Spare blocks are below the maker's safe limit ({sp:0}% left, limit {th:0}%). The drive may fail soon; back up now.");
 
-            if (temp is { } t && t >= limit)
+            if (temperature is { } t && t >= limit)
                 Flag(DiagnosticLevel.Attention, $"The drive is at {t:0} °C, at or above its {limit:0} °C warning limit; it may slow down to protect itself.");
 
             // Everything else the drive reports: temperatures first, then levels, then the rest.
@@ -96,13 +96,13 @@ public static class ProHardwareInsights
 
             // Temperature alone does not count as wear data, so a drive reporting only
             // temperatures is shown as Information rather than Healthy.
-            bool wear = used != null || remaining != null || spare != null;
-            var summary = level switch { DiagnosticLevel.Attention => "Worth watching", DiagnosticLevel.ActionRequired => "Replace soon", _ => wear ? "Healthy" : "No wear data reported" };
+            bool hasWearData = used != null || remaining != null || spare != null;
+            var summary = level switch { DiagnosticLevel.Attention => "Worth watching", DiagnosticLevel.ActionRequired => "Replace soon", _ => hasWearData ? "Healthy" : "No wear data reported" };
             // The summary is chosen before this change, so it still reads "No wear data reported"
             // while the level moves up to Information.
-            if (level == DiagnosticLevel.Healthy && !wear) level = DiagnosticLevel.Information;
+            if (level == DiagnosticLevel.Healthy && !hasWearData) level = DiagnosticLevel.Information;
 
-            reports.Add(new DriveHealthReport(represented, level, summary, notes.Concat(rest).ToList()));
+            reports.Add(new DriveHealthReport(displayName, level, summary, notes.Concat(rest).ToList()));
         }
 
         // Worst drives first, then by displayed name so drives at equal level keep a stable order.
@@ -128,19 +128,19 @@ public static class ProHardwareInsights
             .Select(x => new
             {
                 x.s.Name,
-                Nominal = x.nominal!.Value,
+                Nominal = x.nominal.Value,
                 Volts = x.s.Value,
-                Deviation = (x.s.Value - x.nominal!.Value) / x.nominal!.Value * 100,
+                Deviation = (x.s.Value - x.nominal.Value) / x.nominal.Value * 100,
             })
             .Select(x =>
             {
-                double a = Math.Abs(x.Deviation);
+                double absoluteDeviation = Math.Abs(x.Deviation);
                 // The bands are checked from the widest down. For example 12.9 V on a 12 V rail is
                 // 7.5% off and gives Attention, 13.5 V is 12.5% and gives ActionRequired, and 15.5
                 // V is about 29% and gives Information only.
-                var level = a > 25 ? DiagnosticLevel.Information
-                    : a > 10 ? DiagnosticLevel.ActionRequired
-                    : a > 5 ? DiagnosticLevel.Attention : DiagnosticLevel.Healthy;
+                var level = absoluteDeviation > 25 ? DiagnosticLevel.Information
+                    : absoluteDeviation > 10 ? DiagnosticLevel.ActionRequired
+                    : absoluteDeviation > 5 ? DiagnosticLevel.Attention : DiagnosticLevel.Healthy;
                 return new RailReading(x.Name, x.Nominal, x.Volts, x.Deviation, level);
             })
             .ToList();
@@ -160,10 +160,10 @@ public static class ProHardwareInsights
 
         // An all-in-one liquid cooler runs the CPU fan from its pump header, so 0 RPM there is normal
         // on a lot of machines, which is why this stays Attention at Medium confidence.
-        var cpu = fans.Where(f => f.Name.Contains("CPU", StringComparison.OrdinalIgnoreCase)).ToList();
+        var cpuFans = fans.Where(f => f.Name.Contains("CPU", StringComparison.OrdinalIgnoreCase)).ToList();
         // Any reading under 1 RPM counts as stopped. With no fan named CPU this branch is skipped
         // and the all-fans check below can still fire, at the higher 75 °C threshold.
-        if (cpu.Count > 0 && cpu.All(f => f.Value < 1) && cpuTemperature >= 60)
+        if (cpuFans.Count > 0 && cpuFans.All(f => f.Value < 1) && cpuTemperature >= 60)
         {
             findings.Add(new ProFinding(
                 "CPU fan is not spinning",
@@ -171,7 +171,7 @@ public static class ProHardwareInsights
                 "A stopped CPU fan lets the CPU overheat and throttle. With an all-in-one liquid cooler the CPU_FAN header is often unused, so 0 RPM there can be normal.",
                 "Check the CPU fan spins and is plugged into the CPU_FAN header. If you use a liquid cooler, check its pump header instead.",
                 ProFindingKind.Thermal, DiagnosticLevel.Attention, DiagnosticConfidence.Medium,
-                new[] { new ProEvidence("Fan sensor", string.Join(", ", cpu.Select(f => $"{f.Name} {f.Value:0} RPM"))) }));
+                new[] { new ProEvidence("Fan sensor", string.Join(", ", cpuFans.Select(f => $"{f.Name} {f.Value:0} RPM"))) }));
         }
         else if (fans.Count > 0 && fans.All(f => f.Value < 1) && cpuTemperature >= 75)
         {

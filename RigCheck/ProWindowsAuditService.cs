@@ -36,12 +36,12 @@ namespace RigCheck
                 DriveInfo drive = new(Path.GetPathRoot(Environment.SystemDirectory)!);
                 // A drive reporting zero total size is treated as fully free rather than dividing
                 // by zero.
-                double pct = drive.TotalSize > 0 ? drive.AvailableFreeSpace * 100.0 / drive.TotalSize : 100;
+                double freePercent = drive.TotalSize > 0 ? drive.AvailableFreeSpace * 100.0 / drive.TotalSize : 100;
                 // 5% free or less is critical and 15% or less is a warning; 4.2% free reads
                 // "Almost full".
-                items.Add(new AuditItem("Windows drive", pct <= 5 ? "Almost full" : pct <= 15 ? "Low space" : "Good",
-                    pct <= 5 ? DiagnosticLevel.ActionRequired : pct <= 15 ? DiagnosticLevel.Attention : DiagnosticLevel.Healthy,
-                    $"{pct:0.#}% free on {drive.Name}", pct <= 15 ? "Free space before large updates: empty the Recycle Bin and run Disk Clean-up." : "No action needed."));
+                items.Add(new AuditItem("Windows drive", freePercent <= 5 ? "Almost full" : freePercent <= 15 ? "Low space" : "Good",
+                    freePercent <= 5 ? DiagnosticLevel.ActionRequired : freePercent <= 15 ? DiagnosticLevel.Attention : DiagnosticLevel.Healthy,
+                    $"{freePercent:0.#}% free on {drive.Name}", freePercent <= 15 ? "Free space before large updates: empty the Recycle Bin and run Disk Clean-up." : "No action needed."));
             }
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { AppLogger.Error("System drive audit", ex); }
             var top = TopMemoryApps(5);
@@ -49,8 +49,8 @@ namespace RigCheck
                 items.Add(new AuditItem("Biggest memory users", "Observed", DiagnosticLevel.Information,
                     string.Join(" • ", top.Select(x => $"{x.Name} {x.MB:N0} MB")),
                     "If the PC feels slow, close apps you recognise and are not using."));
-            bool restart = IsRestartPending();
-            items.Add(new AuditItem("Windows Update", restart ? "Restart pending" : "No restart waiting", restart ? DiagnosticLevel.Attention : DiagnosticLevel.Healthy, restart ? "Windows is waiting for a restart to finish installing updates." : "Windows is not waiting for a restart.", restart ? "Save your work and restart Windows when convenient." : "No action needed."));
+            bool restartPending = IsRestartPending();
+            items.Add(new AuditItem("Windows Update", restartPending ? "Restart pending" : "No restart waiting", restartPending ? DiagnosticLevel.Attention : DiagnosticLevel.Healthy, restartPending ? "Windows is waiting for a restart to finish installing updates." : "Windows is not waiting for a restart.", restartPending ? "Save your work and restart Windows when convenient." : "No action needed."));
             // TickCount64 counts milliseconds since boot. A PC started with fast startup after a
             // shutdown may show a longer uptime than expected, which is why the advice says
             // Restart rather than Shut down.
@@ -74,16 +74,16 @@ namespace RigCheck
                 // short on a healthy PC.
                 using var searcher = new ManagementObjectSearcher("SELECT Name, ConfigManagerErrorCode, PNPClass FROM Win32_PnPEntity WHERE ConfigManagerErrorCode <> 0");
                 using var devices = searcher.Get();
-                foreach (ManagementObject d in devices)
-                using (d)
+                foreach (ManagementObject device in devices)
+                using (device)
                 {
                     ct.ThrowIfCancellationRequested();
-                    int errorCode = Convert.ToInt32(d["ConfigManagerErrorCode"] ?? 0, System.Globalization.CultureInfo.InvariantCulture);
+                    int errorCode = Convert.ToInt32(device["ConfigManagerErrorCode"] ?? 0, System.Globalization.CultureInfo.InvariantCulture);
                     var problem = DeviceProblem(errorCode);
                     if (problem is null) continue;
-                    string name = d["Name"]?.ToString() ?? "Unknown device";
+                    string name = device["Name"]?.ToString() ?? "Unknown device";
                     results.Add(new(string.IsNullOrWhiteSpace(name) ? "Unknown device" : name,
-                        d["PNPClass"]?.ToString() ?? "Device",
+                        device["PNPClass"]?.ToString() ?? "Device",
                         $"Code {errorCode}", problem.Value.Finding, problem.Value.Advice));
                 }
             }
@@ -95,16 +95,16 @@ namespace RigCheck
             {
                 using var searcher = new ManagementObjectSearcher("SELECT DeviceName, DriverVersion, DriverProviderName, IsSigned FROM Win32_PnPSignedDriver WHERE IsSigned = FALSE");
                 using var drivers = searcher.Get();
-                foreach (ManagementObject d in drivers)
-                using (d)
+                foreach (ManagementObject driver in drivers)
+                using (driver)
                 {
                     ct.ThrowIfCancellationRequested();
-                    string? device = d["DeviceName"]?.ToString();
-                    string? version = d["DriverVersion"]?.ToString();
+                    string? device = driver["DeviceName"]?.ToString();
+                    string? version = driver["DriverVersion"]?.ToString();
                     // Entries without a device name or a driver version are skipped because they
                     // give the user nothing to act on.
                     if (string.IsNullOrWhiteSpace(device) || string.IsNullOrWhiteSpace(version)) continue;
-                    results.Add(new(device, d["DriverProviderName"]?.ToString() ?? "Unknown provider", version, "Unsigned driver", "Get the driver from the PC or device maker's support page; Windows could not confirm who published this one."));
+                    results.Add(new(device, driver["DriverProviderName"]?.ToString() ?? "Unknown provider", version, "Unsigned driver", "Get the driver from the PC or device maker's support page; Windows could not confirm who published this one."));
                 }
             }
             catch (Exception ex) when (ex is ManagementException or UnauthorizedAccessException or COMException)
@@ -137,10 +137,10 @@ namespace RigCheck
             {
                 using var searcher = new ManagementObjectSearcher("SELECT EstimatedChargeRemaining FROM Win32_Battery");
                 using var batteries = searcher.Get();
-                foreach (ManagementObject b in batteries)
-                using (b)
+                foreach (ManagementObject battery in batteries)
+                using (battery)
                 {
-                    object? value = b["EstimatedChargeRemaining"];
+                    object? value = battery["EstimatedChargeRemaining"];
                     if (value is not null) charges.Add(Convert.ToDouble(value, System.Globalization.CultureInfo.InvariantCulture));
                 }
             }
@@ -197,10 +197,10 @@ namespace RigCheck
                 using var instances = searcher.Get();
                 double total = 0;
                 bool found = false;
-                foreach (ManagementObject inst in instances)
-                using (inst)
+                foreach (ManagementObject instance in instances)
+                using (instance)
                 {
-                    object? value = inst[property];
+                    object? value = instance[property];
                     if (value is null) continue;
                     total += Convert.ToDouble(value, System.Globalization.CultureInfo.InvariantCulture);
                     found = true;
@@ -295,7 +295,7 @@ namespace RigCheck
             List<string> names = [];
             // Each Run key is paired with the StartupApproved subkey that records its enabled
             // state: 64-bit entries use "Run", WOW6432Node entries use "Run32".
-            foreach (var (path, approvalKey, hive) in new (string runKey, string approvedKey, RegistryKey root)[]
+            foreach (var (path, approvalKey, hive) in new (string path, string approvalKey, RegistryKey hive)[]
             {
                 ("SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Run", "Run", Registry.CurrentUser),
                 ("SOFTWARE\\WOW6432Node\\Microsoft\\Windows\\CurrentVersion\\Run", "Run32", Registry.CurrentUser),

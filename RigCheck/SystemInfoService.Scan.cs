@@ -164,13 +164,13 @@ public static partial class SystemInfoService
 
             health.Add(new SpecItem("Storage Health", label + " Health Summary", disk.Health switch { 0 => "Healthy", 1 => "Warning", 2 => "Unhealthy", _ => "Unknown" },
                 severity: disk.Health switch { 1 => SpecSeverity.Warning, 2 => SpecSeverity.Error, _ => SpecSeverity.Information }));
-            if (!counters.TryGetValue(disk.DeviceId, out var c)) continue;
+            if (!counters.TryGetValue(disk.DeviceId, out var counter)) continue;
             // Hard disks report a wear of zero, which is no reading; only flash wears out.
-            if (disk.IsSolidState && c.Wear is { } wear) health.Add(new SpecItem("Storage Health", label + " Estimated Life Remaining", $"{100 - wear:0}%"));
-            if (c.Temperature is > 0) health.Add(new SpecItem("Storage Health", label + " Temperature", $"{c.Temperature:0} °C"));
-            if (c.UncorrectedErrors is { } errors) health.Add(new SpecItem("Storage Health", label + " Uncorrected Errors", $"{errors:0}"));
-            if (c.MaximumLatency is { } latency) health.Add(new SpecItem("Storage Health", label + " Maximum Latency", $"{latency:0} ms"));
-            if (c.PowerOnHours is > 0) health.Add(new SpecItem("Storage Health", label + " Power-On Hours", $"{c.PowerOnHours:0}"));
+            if (disk.IsSolidState && counter.Wear is { } wear) health.Add(new SpecItem("Storage Health", label + " Estimated Life Remaining", $"{100 - wear:0}%"));
+            if (counter.Temperature is > 0) health.Add(new SpecItem("Storage Health", label + " Temperature", $"{counter.Temperature:0} °C"));
+            if (counter.UncorrectedErrors is { } errors) health.Add(new SpecItem("Storage Health", label + " Uncorrected Errors", $"{errors:0}"));
+            if (counter.MaximumLatency is { } latency) health.Add(new SpecItem("Storage Health", label + " Maximum Latency", $"{latency:0} ms"));
+            if (counter.PowerOnHours is > 0) health.Add(new SpecItem("Storage Health", label + " Power-On Hours", $"{counter.PowerOnHours:0}"));
         }
         specs.AddRange(health);
     }

@@ -35,10 +35,8 @@ public sealed record LicenceLease(
     /// covered.
     /// </summary>
     public bool CoversBuild(DateTimeOffset buildDate) => buildDate.Date <= UpdatesUntil.Date;
-#pragma warning disable CA1000
     /// <summary>
     /// Fourteen days is the nominal lifetime between issue and expiry.
     /// </summary>
     public static readonly TimeSpan Length = TimeSpan.FromDays(14);
-    #pragma warning restore CA1000
 }
