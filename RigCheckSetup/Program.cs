@@ -21,7 +21,7 @@ namespace RigCheckSetup
         private const string Website = "https://zalbefenstudios.co.uk/";
 
         private static readonly string InstallDir = Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "Zalbefen Studios", ProductName);
+            Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), Publisher, ProductName);
         private const string RegPath = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\ZalbefenStudios.RigCheckPro";
 
         private static readonly Version AssemblyVersion = Assembly.GetExecutingAssembly().GetName().Version ?? new Version(2, 1, 0);
@@ -41,7 +41,7 @@ namespace RigCheckSetup
         /// The version shows only three parts, e.g. 2.1.0. Build is clamped to 0 because
         /// Version.Build is -1 when it is undefined.
         /// </summary>
-        private static readonly string Version = string.Format(CultureInfo.InvariantCulture, "{0}.{1}.{2}",
+        private static readonly string DisplayVersion = string.Format(CultureInfo.InvariantCulture, "{0}.{1}.{2}",
             AssemblyVersion.Major, AssemblyVersion.Minor, Math.Max(0, AssemblyVersion.Build));
 
         private static readonly string[] Payload = { "RigCheckPro.exe", "RigCheckPro-Uninstall.exe", "PRIVACY.md", "LICENCE.md", "THIRD-PARTY-NOTICES.txt" };
@@ -72,7 +72,7 @@ namespace RigCheckSetup
                     // desktop shortcut is recreated only if one already exists; otherwise
                     // CreateShortcuts removes nothing and creates nothing there.
                     Install(File.Exists(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonDesktopDirectory), "RigCheck Pro.lnk")));
-                    WriteSetupLog("Installed RigCheck Pro " + Version + " silently.");
+                    WriteSetupLog("Installed RigCheck Pro " + DisplayVersion + " silently.");
                     return 0;
                 }
                 catch (Exception ex)
@@ -94,8 +94,8 @@ namespace RigCheckSetup
             {
                 // The log goes to the Windows Temp folder so silent runs have a fixed place to
                 // report to. Any write failure is swallowed so logging can never fail setup.
-                string temp = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Windows), "Temp", "RigCheckPro-Setup.log");
-                File.AppendAllText(temp, DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture) + " " + message + Environment.NewLine);
+                string logPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Windows), "Temp", "RigCheckPro-Setup.log");
+                File.AppendAllText(logPath, DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture) + " " + message + Environment.NewLine);
             }
             catch (Exception ex) { Debug.WriteLine("Setup log write failed: " + ex.Message); }
         }
@@ -136,7 +136,7 @@ namespace RigCheckSetup
 
             var title = new Label
             {
-                Text = "Install RigCheck Pro " + Version,
+                Text = "Install RigCheck Pro " + DisplayVersion,
                 Font = new Font("Segoe UI", 20f, FontStyle.Bold),
                 AutoSize = true,
                 Location = new Point(28, 22)
@@ -267,12 +267,12 @@ namespace RigCheckSetup
                     // WinForms controls must not be touched from the worker thread.
                     await Task.Run(() => { CloseRunningRigCheck(); Install(createDesktopShortcut); });
                     progress.Value = 100;
-                    status.Text = "RigCheck Pro " + Version + " installed successfully.";
+                    status.Text = "RigCheck Pro " + DisplayVersion + " installed successfully.";
                     install.Text = "Installed";
                     // This is cleared before the success message and form.Close(). If it stayed
                     // set, the FormClosing handler would cancel the close.
                     installing = false;
-                    MessageBox.Show(form, "RigCheck Pro " + Version + " has been installed successfully.",
+                    MessageBox.Show(form, "RigCheck Pro " + DisplayVersion + " has been installed successfully.",
                         ProductName, MessageBoxButtons.OK, MessageBoxIcon.Information);
                     if (launch.Checked)
                         LaunchAsCurrentUser(Path.Combine(InstallDir, "RigCheckPro.exe"));
@@ -407,11 +407,11 @@ namespace RigCheckSetup
             CreateShortcut(Path.Combine(folder, "Uninstall RigCheck Pro.lnk"),
                 Path.Combine(InstallDir, "RigCheckPro-Uninstall.exe"), exe,
                 "Remove RigCheck Pro from this PC");
-            string shortcut = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonDesktopDirectory), "RigCheck Pro.lnk");
+            string desktopShortcutPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonDesktopDirectory), "RigCheck Pro.lnk");
             if (desktopShortcut)
-                CreateShortcut(shortcut, exe, exe, "Diagnose, stress-test and certify PCs");
-            else if (File.Exists(shortcut))
-                try { File.Delete(shortcut); } catch (Exception ex) { Debug.WriteLine("Could not remove old desktop shortcut: " + ex.Message); }
+                CreateShortcut(desktopShortcutPath, exe, exe, "Diagnose, stress-test and certify PCs");
+            else if (File.Exists(desktopShortcutPath))
+                try { File.Delete(desktopShortcutPath); } catch (Exception ex) { Debug.WriteLine("Could not remove old desktop shortcut: " + ex.Message); }
         }
 
         private static void CreateShortcut(string shortcutPath, string targetPath, string iconPath, string description)
@@ -447,15 +447,14 @@ namespace RigCheckSetup
             using (var key = Registry.LocalMachine.CreateSubKey(RegPath, true) ??
                 throw new InvalidOperationException("Could not create the Windows Installed Apps entry."))
             {
-                string uninstall = Path.Combine(InstallDir, "RigCheckPro-Uninstall.exe");
+                string uninstallerPath = Path.Combine(InstallDir, "RigCheckPro-Uninstall.exe");
                 key.SetValue("DisplayName", ProductName);
-                key.SetValue("DisplayVersion", Version);
+                key.SetValue("DisplayVersion", DisplayVersion);
                 key.SetValue("Publisher", Publisher);
                 key.SetValue("InstallLocation", InstallDir);
-                string exePath = Path.Combine(InstallDir, "RigCheckPro.exe");
-                key.SetValue("DisplayIcon", exePath + ",0");
-                key.SetValue("UninstallString", "\"" + uninstall + "\"");
-                key.SetValue("QuietUninstallString", "\"" + uninstall + "\" --silent");
+                key.SetValue("DisplayIcon", Path.Combine(InstallDir, "RigCheckPro.exe") + ",0");
+                key.SetValue("UninstallString", "\"" + uninstallerPath + "\"");
+                key.SetValue("QuietUninstallString", "\"" + uninstallerPath + "\" --silent");
                 key.SetValue("URLInfoAbout", Website);
                 key.SetValue("HelpLink", Website);
                 key.SetValue("InstallDate", DateTime.Now.ToString("yyyyMMdd", CultureInfo.InvariantCulture));
@@ -493,9 +492,8 @@ namespace RigCheckSetup
                 textForm.ClientSize = new Size(680, 500);
                 textForm.MinimizeBox = false;
                 textForm.ShowInTaskbar = false;
-                try { textForm.Icon = Icon.ExtractAssociatedIcon(Application.ExecutablePath); } catch { }
                 textForm.Font = new Font("Segoe UI", 9.5f);
-                // The owner's icon, when there is one, replaces the icon set a few lines above.
+                // The owner's icon, when there is one, else the setup's own.
                 try { textForm.Icon = (owner as Form)?.Icon ?? Icon.ExtractAssociatedIcon(Application.ExecutablePath); } catch { }
 
                 var textBox = new TextBox

@@ -16,7 +16,7 @@ namespace RigCheckUninstall
         private const string Publisher = "Zalbefen Studios";
 
         private static readonly string InstallDir = Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "Zalbefen Studios", ProductName);
+            Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), Publisher, ProductName);
         private const string RegPath = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\ZalbefenStudios.RigCheckPro";
 
         [STAThread]
@@ -57,8 +57,8 @@ namespace RigCheckUninstall
             // The setup's log, so silent installs and removals report to one place.
             try
             {
-                string temp = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Windows), "Temp", "RigCheckPro-Setup.log");
-                File.AppendAllText(temp, DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture) + " " + message + Environment.NewLine);
+                string logPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Windows), "Temp", "RigCheckPro-Setup.log");
+                File.AppendAllText(logPath, DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture) + " " + message + Environment.NewLine);
             }
             catch (Exception ex) { Debug.WriteLine("Setup log write failed: " + ex.Message); }
         }

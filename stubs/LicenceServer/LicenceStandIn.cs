@@ -49,8 +49,8 @@ public sealed class LicenceStandIn : IDisposable
     private static async Task AnswerAsync(HttpListenerContext context)
     {
         var request = context.Request;
-        var name = request.Url?.AbsolutePath.TrimEnd('/').Split('/').Last();
-        if (request.HttpMethod != "POST" || name is not ("activate" or "refresh"))
+        var endpoint = request.Url?.AbsolutePath.TrimEnd('/').Split('/').Last();
+        if (request.HttpMethod != "POST" || endpoint is not ("activate" or "refresh"))
         {
             await Reply(context, 404, new { kind = "Rejected", message = "No such request." });
             return;
@@ -67,7 +67,7 @@ public sealed class LicenceStandIn : IDisposable
             await Reply(context, 400, new { kind = "Rejected", message = "The request could not be read." });
             return;
         }
-        Console.WriteLine($"{DateTimeOffset.Now:O} {name} refused");
+        Console.WriteLine($"{DateTimeOffset.Now:O} {endpoint} refused");
         await Reply(context, 200, key.Length == 0
             ? new { kind = "Rejected", message = "Enter your licence key, then press Activate." }
             : new { kind = "UnknownKey", message = "This key is not a RigCheck Pro licence key. Check it and try again." });
