@@ -8,23 +8,23 @@ namespace RigCheck;
 
 public partial class ActivationWindow : Window
 {
+    private readonly LicenceClient _client;
     /// <summary>
     /// Only the Activate and Move handlers check it; the constructor's refresh and Renew do not.
     /// </summary>
-    private readonly LicenceClient _client;
     private bool _busy;
 
     internal ActivationWindow(LicenceClient client, LicenceStatus status)
     {
         InitializeComponent();
-        BuyLink.NavigateUri = new Uri("https://rigcheck.example/Apps/rigcheckpro/?utm_source=rigcheck_pro&utm_medium=app&utm_campaign=activate");
+        BuyLink.NavigateUri = new Uri($"https://rigcheck.example/Apps/rigcheckpro/?utm_source={AppIdentity.UtmSource}&utm_medium=app&utm_campaign=activate");
         FindKeyLink.NavigateUri = new Uri("https://rigcheck.example/Apps/rigcheckpro/find-key/");
         _client = client;
         KeyBox.Text = client.SavedKey ?? string.Empty;
         KeyBox.CaretIndex = KeyBox.Text.Length;
         // A state needing the person to act is shown in the warning colour; others wait for the
         // refresh below.
-        Show(status.Message, status.State is LicenceState.ClockWrong or LicenceState.NotActivated or LicenceState.UpdatesEnded);
+        ShowStatus(status.Message, status.State is LicenceState.ClockWrong or LicenceState.NotActivated or LicenceState.UpdatesEnded);
         RenewButton.Visibility = status.State == LicenceState.UpdatesEnded ? Visibility.Visible : Visibility.Collapsed;
         Loaded += async (_, _) =>
         {
@@ -40,7 +40,7 @@ public partial class ActivationWindow : Window
     /// </summary>
     internal bool Licensed { get; private set; }
 
-    private void Show(string message, bool warning = false)
+    private void ShowStatus(string message, bool warning = false)
     {
         StatusText.Text = message;
         StatusText.Foreground = new SolidColorBrush(warning ? Color.FromRgb(180, 83, 9) : Color.FromRgb(15, 23, 42));
@@ -58,7 +58,7 @@ public partial class ActivationWindow : Window
     private async Task Run(Func<Task<LicenceStatus>> action, string working)
     {
         SetBusy(true);
-        Show(working);
+        ShowStatus(working);
         try
         {
             var status = await action();
@@ -67,7 +67,7 @@ public partial class ActivationWindow : Window
         catch (Exception exception)
         {
             AppLogger.Error("Licence check", exception);
-            Show("Could not reach the Zalbefen licence server. Check this PC is online, then press Activate.", true);
+            ShowStatus("Could not reach the Zalbefen licence server. Check this PC is online, then press Activate.", true);
         }
         finally { SetBusy(false); }
     }
@@ -85,14 +85,14 @@ public partial class ActivationWindow : Window
         }
         // NotActivated is the normal first-run case, so it is shown in the plain colour rather
         // than as a warning.
-        Show(message, status.State != LicenceState.NotActivated);
+        ShowStatus(message, status.State != LicenceState.NotActivated);
     }
 
     private async Task Activate(bool move)
     {
         if (_busy) return;
         SetBusy(true);
-        Show(move ? "Moving the licence to this PC..." : "Activating...");
+        ShowStatus(move ? "Moving the licence to this PC..." : "Activating...");
         try
         {
             var result = await _client.ActivateAsync(KeyBox.Text, move);
@@ -100,12 +100,12 @@ public partial class ActivationWindow : Window
             // other outcome.
             MoveButton.Visibility = result.Kind == ActivationKind.InUse ? Visibility.Visible : Visibility.Collapsed;
             if (result.Status is { } status) Done(status, result.Message);
-            else Show(result.Message, result.Kind != ActivationKind.InUse);
+            else ShowStatus(result.Message, result.Kind != ActivationKind.InUse);
         }
         catch (Exception exception)
         {
             AppLogger.Error("Activation", exception);
-            Show("Something went wrong while activating. Please try again, or contact support@rigcheck.example.", true);
+            ShowStatus("Something went wrong while activating. Please try again, or contact support@rigcheck.example.", true);
         }
         finally { SetBusy(false); }
     }

@@ -10,7 +10,7 @@ namespace RigCheck;
 /// <summary>
 /// Supplies installed Windows fonts to PDF export.
 /// </summary>
-internal sealed class AppFontResolver : IFontResolver, IFontResolverMarker
+internal sealed class AppFontResolver : IFontResolver
 {
     private const string Regular = "RigCheck-Regular", Bold = "RigCheck-Bold", Italic = "RigCheck-Italic", BoldItalic = "RigCheck-BoldItalic";
 

@@ -457,15 +457,15 @@ public partial class MainWindow : Window
     {
         if (await _history.LoadBaselineAsync(ct) is not { } baseline) return "No baseline is set. Press Set current as baseline first.";
         if (_snapshot is null) await HealthAsync(ct);
-        var now = _snapshot!;
-        var b = new StringBuilder($"Baseline {baseline.RecordedAt.LocalDateTime:g}, now {now.RecordedAt.LocalDateTime:g}\n\n");
-        b.AppendLine($"Overall score: {baseline.OverallScore} -> {now.OverallScore}");
-        foreach (var (name, score) in now.ComponentScores)
+        var current = _snapshot!;
+        var b = new StringBuilder($"Baseline {baseline.RecordedAt.LocalDateTime:g}, now {current.RecordedAt.LocalDateTime:g}\n\n");
+        b.AppendLine($"Overall score: {baseline.OverallScore} -> {current.OverallScore}");
+        foreach (var (name, score) in current.ComponentScores)
             b.AppendLine($"{name}: {(baseline.ComponentScores.TryGetValue(name, out var before) ? before.ToString() : "-")} -> {score}");
-        foreach (var (name, value) in now.Metrics)
+        foreach (var (name, value) in current.Metrics)
             b.AppendLine($"{name}: {(baseline.Metrics.TryGetValue(name, out var before) ? before.ToString("0.#") : "-")} -> {value:0.#}");
         b.AppendLine().AppendLine("HARDWARE SINCE THE BASELINE");
-        var changes = ProHardwareChangeDetector.Compare(baseline.HardwareFingerprints, now.HardwareFingerprints);
+        var changes = ProHardwareChangeDetector.Compare(baseline.HardwareFingerprints, current.HardwareFingerprints);
         if (changes.Count == 0) b.AppendLine("No changes.");
         foreach (var c in changes) b.AppendLine($"{c.Category}: {c.PreviousValue ?? "-"} -> {c.CurrentValue}");
         return b.ToString();

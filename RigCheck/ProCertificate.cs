@@ -13,7 +13,7 @@ public static class ProCertificate
     {
         using var doc = new PdfDocument();
         doc.Info.Title = "Service certificate - Job " + r.Job.JobNumber;
-        doc.Info.Creator = "RigCheck Pro";
+        doc.Info.Creator = AppIdentity.Name;
         var page = doc.AddPage();
         page.Size = PdfSharp.PageSize.A4;
         using var gfx = XGraphics.FromPdfPage(page);
@@ -34,9 +34,9 @@ public static class ProCertificate
                 // Scales the logo to a 56 pt height, keeping aspect ratio but capping width at
                 // 180 pt, and the height shrinks with a capped width; Max(1, ...) guards a zero
                 // pixel size. A 400×100 logo gives 224 by 56, capped to 180 by 45.
-                double maxH = 56, lw = Math.Min(180.0, logo.PixelWidth * maxH / Math.Max(1, logo.PixelHeight));
-                double lh = Math.Min(maxH, lw * logo.PixelHeight / Math.Max(1, logo.PixelWidth));
-                gfx.DrawImage(logo, left + width - lw, y, lw, lh);
+                double maxHeight = 56, logoWidth = Math.Min(180.0, logo.PixelWidth * maxHeight / Math.Max(1, logo.PixelHeight));
+                double logoHeight = Math.Min(maxHeight, logoWidth * logo.PixelHeight / Math.Max(1, logo.PixelWidth));
+                gfx.DrawImage(logo, left + width - logoWidth, y, logoWidth, logoHeight);
             }
             catch (Exception ex) when (ex is IOException or InvalidOperationException or ArgumentException or NotSupportedException)
             {
@@ -44,8 +44,8 @@ public static class ProCertificate
                 AppLogger.Error("Certificate logo", ex);
             }
         }
-        if (shop.HasName) gfx.DrawString(Trim(shop.Name, 48), sub, black, left, y + 14);
-        if (!string.IsNullOrWhiteSpace(shop.Contact)) gfx.DrawString(Trim(shop.Contact, 70), body, grey, left, y + 30);
+        if (shop.HasName) gfx.DrawString(Truncate(shop.Name, 48), sub, black, left, y + 14);
+        if (!string.IsNullOrWhiteSpace(shop.Contact)) gfx.DrawString(Truncate(shop.Contact, 70), body, grey, left, y + 30);
         // Reserves 84 pt for the shop block whether or not a logo, name or contact was drawn, so
         // the title always starts at the same height.
         y += 84;
@@ -97,10 +97,10 @@ public static class ProCertificate
         }
 
         // Evidence.
-        var crashes = ProTechnicianService.SeriousCrashes(r).Count;
+        var seriousCrashCount = ProTechnicianService.SeriousCrashes(r).Count;
         // The day count comes from the analysis window, so the printed text always matches the
         // period actually checked.
-        gfx.DrawString($"Windows crash and hardware-error records checked (last {(int)ProAnalysisEngine.CrashWindow.TotalDays} days): {crashes} serious.", body, black, left, y);
+        gfx.DrawString($"Windows crash and hardware-error records checked (last {(int)ProAnalysisEngine.CrashWindow.TotalDays} days): {seriousCrashCount} serious.", body, black, left, y);
         y += 16;
         gfx.DrawString($"Windows audit items needing attention: {r.Audit.Count(a => a.Level >= DiagnosticLevel.Attention)}.", body, black, left, y);
         y += 16;
@@ -165,5 +165,5 @@ public static class ProCertificate
     /// <summary>
     /// Cuts to max-1 characters plus an ellipsis, so the result is at most max characters long.
     /// </summary>
-    private static string Trim(string s, int max) => s.Length <= max ? s : s[..(max - 1)].TrimEnd() + "…";
+    private static string Truncate(string s, int max) => s.Length <= max ? s : s[..(max - 1)].TrimEnd() + "…";
 }

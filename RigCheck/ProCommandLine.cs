@@ -51,7 +51,7 @@ internal static class ProCommandLine
         var metrics = new Dictionary<string, double>(StringComparer.OrdinalIgnoreCase);
         foreach (var spec in specs.Where(s => MeasuredRows.Any(m => s.Category.Equals(m.Category, StringComparison.OrdinalIgnoreCase) && s.Name.EndsWith(m.Suffix, StringComparison.OrdinalIgnoreCase))))
         {
-            if (DiagnosticEngine.TryReadPercentage(spec.Value, out var value)) metrics.TryAdd(spec.Name, value);
+            if (DiagnosticEngine.TryReadNumber(spec.Value, out var value)) metrics.TryAdd(spec.Name, value);
         }
         return new HealthSnapshot(recordedAt, summary.OverallScore,
             summary.HealthCards.ToDictionary(card => card.Name, card => card.Score),

@@ -43,14 +43,14 @@ public sealed class ProLineChart : FrameworkElement
             var (key, name) = ProSensorRecorder.Series[idx];
             // Each series uses only samples that carry its key, but positions stay measured from
             // the first sample overall so all lines share one time axis.
-            var values = _samples.Where(s => s.Values.ContainsKey(key)).ToList();
-            if (values.Count < 2) continue;
+            var seriesSamples = _samples.Where(s => s.Values.ContainsKey(key)).ToList();
+            if (seriesSamples.Count < 2) continue;
             var geometry = new StreamGeometry();
             using (var context = geometry.Open())
-                for (var i = 0; i < values.Count; i++)
+                for (var i = 0; i < seriesSamples.Count; i++)
                 {
-                    var point = new Point(left + (values[i].Elapsed.TotalSeconds - _samples[0].Elapsed.TotalSeconds) / duration * width,
-                        Top + height - Math.Clamp(values[i].Values[key], minimum, maximum) / (maximum - minimum) * height);
+                    var point = new Point(left + (seriesSamples[i].Elapsed.TotalSeconds - _samples[0].Elapsed.TotalSeconds) / duration * width,
+                        Top + height - Math.Clamp(seriesSamples[i].Values[key], minimum, maximum) / (maximum - minimum) * height);
                     if (i == 0) context.BeginFigure(point, false, false); else context.LineTo(point, true, false);
                 }
             geometry.Freeze();

@@ -54,10 +54,10 @@ public static class ReportExporter
             gfx.DrawString(group.Key, heading, XBrushes.Black, Left, y); y += 16;
             foreach (var spec in group)
             {
-                var lines = ProCertificate.Wrap(spec.Value, 55).DefaultIfEmpty(string.Empty).ToList();
+                var valueLines = ProCertificate.Wrap(spec.Value, 55).DefaultIfEmpty(string.Empty).ToList();
                 // The name column is about 156 points wide: some 30 characters at this size.
-                var names = ProCertificate.Wrap(spec.Name, 30).DefaultIfEmpty(string.Empty).ToList();
-                var height = 12 * Math.Max(lines.Count, names.Count);
+                var nameLines = ProCertificate.Wrap(spec.Name, 30).DefaultIfEmpty(string.Empty).ToList();
+                var height = 12 * Math.Max(valueLines.Count, nameLines.Count);
                 Need(height + 4);
                 var colour = spec.Severity switch
                 {
@@ -67,8 +67,8 @@ public static class ReportExporter
                 };
                 gfx.DrawEllipse(new XSolidBrush(colour), Left + 2, y - 7, 7, 7);
                 gfx.DrawString(spec.Severity.ToString(), body, grey, Left + width - 60, y);
-                for (var i = 0; i < names.Count; i++) gfx.DrawString(names[i], body, XBrushes.Black, Left + 14, y + 12 * i);
-                for (var i = 0; i < lines.Count; i++) gfx.DrawString(lines[i], body, grey, Left + 170, y + 12 * i);
+                for (var i = 0; i < nameLines.Count; i++) gfx.DrawString(nameLines[i], body, XBrushes.Black, Left + 14, y + 12 * i);
+                for (var i = 0; i < valueLines.Count; i++) gfx.DrawString(valueLines[i], body, grey, Left + 170, y + 12 * i);
                 y += height + 4;
             }
             y += 8;

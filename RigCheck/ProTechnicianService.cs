@@ -220,10 +220,10 @@ public sealed class ProTechnicianService
         var config = r.ConfigurationFindings.Count == 0
             ? "<tr><td colspan='4'>No configuration problems found.</td></tr>"
             : string.Join("", r.ConfigurationFindings.Select(x => $"<tr><td>{Enc(x.PriorityText)}</td><td>{Enc(x.Title)}</td><td>{Enc(x.Summary)}</td><td>{Enc(x.RecommendedAction)}</td></tr>"));
-        var crashesData = SeriousCrashes(r);
-        var crashes = crashesData.Count == 0
+        var seriousCrashes = SeriousCrashes(r);
+        var crashes = seriousCrashes.Count == 0
             ? "<tr><td colspan='3'>None found.</td></tr>"
-            : string.Join("", crashesData.Select(c => $"<tr><td>{Enc(c.Timestamp.LocalDateTime.ToString("g"))}</td><td>{Enc(c.Summary)}</td><td>{Enc(c.Source)} (event {Enc(c.EventId)})</td></tr>"));
+            : string.Join("", seriousCrashes.Select(c => $"<tr><td>{Enc(c.Timestamp.LocalDateTime.ToString("g"))}</td><td>{Enc(c.Summary)}</td><td>{Enc(c.Source)} (event {Enc(c.EventId)})</td></tr>"));
         var bench = string.Join("", r.Benchmarks.Select(x => $"<tr><td>{Enc(x.Name)}</td><td>{x.Score:0.##} {Enc(x.Unit)}</td><td>{Enc(x.Verdict)}</td></tr>"));
         return "<!doctype html><html><head><meta charset='utf-8'><title>RigCheck Pro Technician Report</title>" +
             "<style>body{font:14px Segoe UI,Arial;max-width:1100px;margin:32px auto;color:#0f172a}h1{margin-bottom:3px}.brand{color:#64748b}.shop{font-size:20px;font-weight:700}.verdict{font-size:26px;font-weight:800;padding:14px;background:#f1f5f9;border-radius:10px}table{width:100%;border-collapse:collapse;margin:8px 0 24px}th,td{border:1px solid #cbd5e1;padding:8px;text-align:left;vertical-align:top}th{background:#e2e8f0}@media print{body{margin:12mm} }</style></head>" +
