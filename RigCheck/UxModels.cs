@@ -3,8 +3,7 @@ namespace RigCheck;
 public static class ProTestStatusText
 {
     /// <summary>
-    /// Only the two statuses whose names are run together get spaced text; other values show their
-    /// enum name.
+    /// NotRun is spaced and Running is written out; other values show their enum name.
     /// </summary>
     public static string Label(this ProTestStatus status) => status switch
     {
